@@ -82,6 +82,8 @@ namespace Rabbit2.Services
             TalvaLioCronoService.Instance = this;
             if (CronoDb == null)
                 CronoDb = new CronoDb(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
+            if (AppStatus == null)
+                AppStatus = new char[] { 'K', 'K', 'W' };
 
             this.Battery = new TalvaLioCrono.Battery();
             this.dataQueue = new TalvaLioCrono.DataQueue();
