@@ -436,9 +436,10 @@ namespace Rabbit2.Services
                         OdometersList[i].Km = km; 
                         OdometersList[i].TriggerDataUpdated(newKm, newKmDiff);
                         OdometersList[i].IsCalibrating = false;
-                        // The selected odometer is the same object as its list entry when found by
-                        // id, so this repeats the update on it a second time.
-                        if (this.SelectedOdometer != null & this.SelectedOdometer.Id == OdometersList[i].Id)
+                        // The selected odometer is normally this same list entry, already updated
+                        // above; only a different object with the same id is updated here, so the
+                        // trips do not get the correction twice.
+                        if (this.SelectedOdometer != null && this.SelectedOdometer != OdometersList[i] && this.SelectedOdometer.Id == OdometersList[i].Id)
                         {
                             this.SelectedOdometer.IsCalibrating = true;
                             this.SelectedOdometer.R = newR;
