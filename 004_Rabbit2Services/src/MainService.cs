@@ -336,8 +336,8 @@ namespace Rabbit2.Services
 
                 var sub = srv.StageNavigator.SubStageActual;
 
-                // Only timed sub-stages are logged; Go and Neutral sections are skipped.
-                if (sub == null || sub.Type == SubStageType.Go || sub.Type == SubStageType.Neutral)
+                // Only timed sub-stages are logged; Link (Go) and Neutral sections are skipped.
+                if (sub == null || sub.Type == SubStageType.Link || sub.Type == SubStageType.Neutral)
                     return;
 
               

@@ -96,7 +96,7 @@ namespace Rabbit2.Services.Models
                 {
                     KmIdeal = KmIdealAux(tempoAtual, Speed.Value);
                 }
-                else if (Type == SubStageType.Normal && Speed != null)
+                else if (Type == SubStageType.Speed && Speed != null)
                 {
                     KmIdeal = KmIdealAux(tempoAtual, Speed.Value);
                 }
