@@ -151,6 +151,7 @@ namespace Rabbit2.Controls {
             UpdateTimeToIdealText();
             UpdateCronometer();
             UpdateSubStage();
+            UpdateRegressive(_RegularityData);
         }
         /// <summary>
         /// Must be called before the control is dropped, because GpsService.Instance keeps a

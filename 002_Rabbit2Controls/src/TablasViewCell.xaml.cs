@@ -14,6 +14,7 @@ namespace Rabbit2.Controls
         public TablasViewCell()
         {
             InitializeComponent();
+            Line_DoubleTapped = new Command(Line_DoubleTappedCommand);
             if (lblKm != null)
             {
                 SetFontSizes();
@@ -97,11 +98,11 @@ namespace Rabbit2.Controls
         public ICommand Line_DoubleTapped { get; set; }
 
         /// <summary>
-        /// The parameter must be a RoadBookLine; any other type throws InvalidCastException.
+        /// The parameter is the cell's TablaLine; any other type throws InvalidCastException.
         /// </summary>
         private void Line_DoubleTappedCommand(object obj)
         {
-            RoadBookLine line = (RoadBookLine)obj;
+            TablaLine line = (TablaLine)obj;
             line.OnLineDoubleTap?.Invoke(line, null);
         }
     }

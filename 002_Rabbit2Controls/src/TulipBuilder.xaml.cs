@@ -53,6 +53,7 @@ namespace Rabbit2.Controls
 			ShowHideButtons("imgBt-b", false);
 		}
 
+#if false // XamlG generates these fields from TulipBuilder.xaml
 		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
 		private RelativeLayout mainLayout;
 
@@ -61,6 +62,7 @@ namespace Rabbit2.Controls
 
 		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
 		private StackLayout btnReset;
+#endif
 
 		public ICommand ImageButton_Tapped { get; private set; }
 

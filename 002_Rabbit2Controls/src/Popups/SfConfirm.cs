@@ -27,7 +27,7 @@ namespace Rabbit2.Controls.Popups
 
             _callback = Callback;
 
-            if (CancelText == null) CancelText = Resources.Cancel;
+            if (CancelText == null) CancelText = Rabbit2.Resources.Texts.Cancel;
 
             // The template builds a new view each time it runs, so the buttons and their Clicked
             // handlers are created inside it and hooked up there.

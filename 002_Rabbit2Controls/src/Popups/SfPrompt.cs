@@ -61,7 +61,7 @@ namespace Rabbit2.Controls.Popups
 
                 var popupStyle = (Style)Application.Current.Resources["btnStyle"];
 
-                Button btnCancel = new Button() { Style = popupStyle, TextColor = Color.Red, Text = Resources.Cancel };
+                Button btnCancel = new Button() { Style = popupStyle, TextColor = Color.Red, Text = Rabbit2.Resources.Texts.Cancel };
                 Button btnOk = new Button() { Style = popupStyle, TextColor = Color.LightGreen, Text = "OK" };
 
                 btnCancel.Clicked += BtnCancel_Clicked;

@@ -67,7 +67,7 @@ namespace Rabbit2.Controls.Popups
         {
             var cfg = new PromptConfig
             {
-                Title = Resources.FixedRadar + ":",
+                Title = Rabbit2.Resources.Texts.FixedRadar + ":",
                 Text = AppSettings.FixedRadar.ToString(),
                 InputType = Acr.UserDialogs.InputType.Number
             };
@@ -86,7 +86,7 @@ namespace Rabbit2.Controls.Popups
                         ctrFixedRadar.SpeedValue = AppSettings.FixedRadar.ToString();
                     }
                     else
-                        UserDialogs.Instance.Alert(Resources.InvalidValue, Resources.Error);
+                        UserDialogs.Instance.Alert(Rabbit2.Resources.Texts.InvalidValue, Rabbit2.Resources.Texts.Error);
                 }
             });
 
@@ -105,7 +105,7 @@ namespace Rabbit2.Controls.Popups
         {
             var cfg = new PromptConfig
             {
-                Title = Resources.PercentageRadar + ":",
+                Title = Rabbit2.Resources.Texts.PercentageRadar + ":",
                 Text = AppSettings.PercentageRadar.ToString(),
                 InputType = Acr.UserDialogs.InputType.Number
             };
@@ -122,7 +122,7 @@ namespace Rabbit2.Controls.Popups
                         ctrPercentageRadar.SpeedValue = AppSettings.PercentageRadar.ToString() + "%";
                     }
                     else
-                        UserDialogs.Instance.Alert(Resources.InvalidValue, Resources.Error);
+                        UserDialogs.Instance.Alert(Rabbit2.Resources.Texts.InvalidValue, Rabbit2.Resources.Texts.Error);
                 }
             });
 

@@ -30,7 +30,7 @@ namespace Rabbit2.Controls.Popups
             // SlideOnLeft sets this popup apart from the menus, which use SlideOnTop.
             PopupView.AnimationMode = AnimationMode.SlideOnLeft;
             PopupView.ShowHeader = true;
-            PopupView.HeaderTitle = Resources.StartTime;
+            PopupView.HeaderTitle = Rabbit2.Resources.Texts.StartTime;
             PopupView.ShowFooter = false;
             PopupView.AutoSizeMode = AutoSizeMode.Height;
 
@@ -38,7 +38,7 @@ namespace Rabbit2.Controls.Popups
             DataTemplate tmplView = new DataTemplate(() =>
             {
                 Label lblStatus = new Label();
-                lblStatus.Text = Resources.StartTimeAlert;
+                lblStatus.Text = Rabbit2.Resources.Texts.StartTimeAlert;
                 lblStatus.FontSize = Device.GetNamedSize(NamedSize.Large, typeof(Label));
                 lblStatus.HorizontalTextAlignment = TextAlignment.Center;
                 lblStatus.TextColor = Color.Black;
