@@ -95,7 +95,7 @@ namespace Rabbit2.Controls
 			ShowHideButtons("imgBt-b", false);
 			btnReset.IsVisible = false;
 			mainLayout.Children.Remove(tulipLayout);
-			mainLayout.Children.Add(tulipLayout, x: Constraint.Constant(0), y: Constraint.Constant(0), width: Constraint.RelativeToParent((parent) => parent.Width), height: Constraint.RelativeToParent((parent) => parent.Height));
+			mainLayout.Children.Add(tulipLayout, xConstraint: Constraint.Constant(0), yConstraint: Constraint.Constant(0), widthConstraint: Constraint.RelativeToParent((parent) => parent.Width), heightConstraint: Constraint.RelativeToParent((parent) => parent.Height));
 		}
 
 		public void Reset_Tapped(object sender, EventArgs e)

@@ -7,6 +7,8 @@ using Resources = Rabbit2.Resources.Texts;
 
 namespace Rabbit2.Controls.Popups
 {
+    using Resources = Rabbit2.Resources.Texts;
+
     /// <summary>
     /// Yes/no popup that reports the user's choice through a single callback and closes itself
     /// first.
@@ -27,7 +29,7 @@ namespace Rabbit2.Controls.Popups
 
             _callback = Callback;
 
-            if (CancelText == null) CancelText = Rabbit2.Resources.Texts.Cancel;
+            if (CancelText == null) CancelText = Resources.Cancel;
 
             // The template builds a new view each time it runs, so the buttons and their Clicked
             // handlers are created inside it and hooked up there.

@@ -8,6 +8,8 @@ using Resources = Rabbit2.Resources.Texts;
 
 namespace Rabbit2.Controls.Popups
 {
+    using Resources = Rabbit2.Resources.Texts;
+
     /// <summary>
     /// Single-field input popup; OK passes the entered text to the callback and Cancel closes the
     /// popup without calling it.
@@ -61,7 +63,7 @@ namespace Rabbit2.Controls.Popups
 
                 var popupStyle = (Style)Application.Current.Resources["btnStyle"];
 
-                Button btnCancel = new Button() { Style = popupStyle, TextColor = Color.Red, Text = Rabbit2.Resources.Texts.Cancel };
+                Button btnCancel = new Button() { Style = popupStyle, TextColor = Color.Red, Text = Resources.Cancel };
                 Button btnOk = new Button() { Style = popupStyle, TextColor = Color.LightGreen, Text = "OK" };
 
                 btnCancel.Clicked += BtnCancel_Clicked;

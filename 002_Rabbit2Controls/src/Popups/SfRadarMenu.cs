@@ -8,6 +8,8 @@ using Resources = Rabbit2.Resources.Texts;
 
 namespace Rabbit2.Controls.Popups
 {
+    using Resources = Rabbit2.Resources.Texts;
+
     /// <summary>
     /// Popup with two tappable speed signals that edit AppSettings.FixedRadar and
     /// AppSettings.PercentageRadar.
@@ -67,7 +69,7 @@ namespace Rabbit2.Controls.Popups
         {
             var cfg = new PromptConfig
             {
-                Title = Rabbit2.Resources.Texts.FixedRadar + ":",
+                Title = Resources.FixedRadar + ":",
                 Text = AppSettings.FixedRadar.ToString(),
                 InputType = Acr.UserDialogs.InputType.Number
             };
@@ -86,7 +88,7 @@ namespace Rabbit2.Controls.Popups
                         ctrFixedRadar.SpeedValue = AppSettings.FixedRadar.ToString();
                     }
                     else
-                        UserDialogs.Instance.Alert(Rabbit2.Resources.Texts.InvalidValue, Rabbit2.Resources.Texts.Error);
+                        UserDialogs.Instance.Alert(Resources.InvalidValue, Resources.Error);
                 }
             });
 
@@ -105,7 +107,7 @@ namespace Rabbit2.Controls.Popups
         {
             var cfg = new PromptConfig
             {
-                Title = Rabbit2.Resources.Texts.PercentageRadar + ":",
+                Title = Resources.PercentageRadar + ":",
                 Text = AppSettings.PercentageRadar.ToString(),
                 InputType = Acr.UserDialogs.InputType.Number
             };
@@ -122,7 +124,7 @@ namespace Rabbit2.Controls.Popups
                         ctrPercentageRadar.SpeedValue = AppSettings.PercentageRadar.ToString() + "%";
                     }
                     else
-                        UserDialogs.Instance.Alert(Rabbit2.Resources.Texts.InvalidValue, Rabbit2.Resources.Texts.Error);
+                        UserDialogs.Instance.Alert(Resources.InvalidValue, Resources.Error);
                 }
             });
 

@@ -11,6 +11,8 @@ using Resources = Rabbit2.Resources.Texts;
 
 namespace Rabbit2.Controls.Popups
 {
+    using Resources = Rabbit2.Resources.Texts;
+
     /// <summary>
     /// Information popup with a single OK button that shows the start-time warning text.
     /// </summary>
@@ -30,7 +32,7 @@ namespace Rabbit2.Controls.Popups
             // SlideOnLeft sets this popup apart from the menus, which use SlideOnTop.
             PopupView.AnimationMode = AnimationMode.SlideOnLeft;
             PopupView.ShowHeader = true;
-            PopupView.HeaderTitle = Rabbit2.Resources.Texts.StartTime;
+            PopupView.HeaderTitle = Resources.StartTime;
             PopupView.ShowFooter = false;
             PopupView.AutoSizeMode = AutoSizeMode.Height;
 
@@ -38,7 +40,7 @@ namespace Rabbit2.Controls.Popups
             DataTemplate tmplView = new DataTemplate(() =>
             {
                 Label lblStatus = new Label();
-                lblStatus.Text = Rabbit2.Resources.Texts.StartTimeAlert;
+                lblStatus.Text = Resources.StartTimeAlert;
                 lblStatus.FontSize = Device.GetNamedSize(NamedSize.Large, typeof(Label));
                 lblStatus.HorizontalTextAlignment = TextAlignment.Center;
                 lblStatus.TextColor = Color.Black;

@@ -29,6 +29,8 @@ namespace Rabbit2.Services.Models
             set { SetField(ref _IsPassed, value); }
         }
 
+        public EventHandler OnLineDoubleTap;
+
         public TablaLine Previous { get; set; }
         public TablaLine Next { get; set; }
     }

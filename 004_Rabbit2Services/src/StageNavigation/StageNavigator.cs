@@ -585,6 +585,7 @@ namespace Rabbit2.Services.StageNavigation
                         {
                             var line = new TablaLine();
                             line.Km = (decimal)(subStage.KmIni + (kmInterval * i));
+                            line.OnLineDoubleTap = onLineDoubleTapped;
 
                             lines.Add(line);
                         }
