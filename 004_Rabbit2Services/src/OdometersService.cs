@@ -270,6 +270,17 @@ namespace Rabbit2.Services
                     catch {}
                 });
             }
+            // The pilot link, also off the calling thread: it waits up to 2.5 s for the co-driver.
+            if (!string.IsNullOrEmpty(AppSettings.RabbitPilotServer) && AppSettings.SelectedOdometerId.Contains("RabbitPilot"))
+            {
+                _ = System.Threading.Tasks.Task.Run(()=>{
+                    try
+                    {
+                        this.RabbitPilotClient.Connect(AppSettings.RabbitPilotServer);
+                    }
+                    catch {}
+                });
+            }
         }
 
         /// <summary>

@@ -251,6 +251,10 @@ namespace Rabbit2.Services.Odometers
             udpServerEP = new IPEndPoint(IPAddress.Parse(deviceName.Replace("IP: ", "")), 7532);
 
             // The socket is reused across reconnects because port 7532 can only be bound once.
+            // This device's own pilot server holds the port too; as a pilot it has nothing to
+            // send, so it is stopped before the first bind.
+            if (udpClient == null)
+                RabbitPilotServer.Instance?.Stop();
             if (udpClient == null)
                 udpClient = new UdpClient(7532);
             udpClient.BeginReceive(UpdDataReceived, null);
@@ -510,13 +514,13 @@ namespace Rabbit2.Services.Odometers
         }
 
         /// <summary>
-        /// The first character is the message type and the rest is the payload. Anything shorter
-        /// than 2 characters or of an unknown type is ignored.
+        /// The first character is the message type and the rest is the payload, which may be
+        /// empty (e.g. "7" clears the reference). An unknown type is ignored.
         /// </summary>
         private void TreatPilotServerMessage(string data)
         {
             string msg = data;
-            if (msg.Length < 2) return;
+            if (msg.Length < 1) return;
             RabbitPilotServer.MessageTypes msgType = (RabbitPilotServer.MessageTypes)msg[0];
             string msgContent = msg.Substring(1);
             try
