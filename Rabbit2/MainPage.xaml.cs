@@ -1,0 +1,50 @@
+using System;
+using Rabbit2.Controls;
+using Rabbit2.Services;
+using Rabbit2.Services.Messages;
+using Xamarin.Forms;
+
+namespace Rabbit2
+{
+    /// <summary>
+    /// The navigation screen: the controls are wired to the services once they have started.
+    /// </summary>
+    public partial class MainPage : MyContentPage
+    {
+        public MainPage()
+        {
+            InitializeComponent();
+            bottomButtons.OnReverseOdometerTappedEvent += BottomButtons_OnReverseOdometerTapped;
+            MessagingCenter.Subscribe<ServiceStartedMessage>(this, "ServiceStartedMessage", (message) =>
+                Device.BeginInvokeOnMainThread(ServicesStarted));
+        }
+
+        private void ServicesStarted()
+        {
+            MessagingCenter.Unsubscribe<ServiceStartedMessage>(this, "ServiceStartedMessage");
+            MainService.Instance.TimeChanged += topBar.TimeChangedEvent;
+            MainService.Instance.TimeChanged += MainService_TimeChanged;
+            regularity.SetRegularityData(StageNavigationService.Instance.RegularityData);
+            trip.SetOdoTrip(StageNavigationService.Instance.OdoTrip, lap);
+            lap.SetBoxButtonsEvents();
+            undoAdjust.Init();
+            wheelMonitor.Init();
+        }
+
+        private void MainService_TimeChanged(object sender, DateTime e)
+        {
+            // The trip and regularity controls show their cached texts only when asked.
+            Device.BeginInvokeOnMainThread(() =>
+            {
+                trip.UpdateUI();
+                regularity.UpdateUI();
+            });
+        }
+
+        private void BottomButtons_OnReverseOdometerTapped()
+        {
+            AppSettings.ReversedKm = !AppSettings.ReversedKm;
+            bottomButtons.ReverseOdometer();
+        }
+    }
+}
