@@ -382,10 +382,10 @@ namespace Rabbit2.Services
 
         public void SelectOdometer(string odometerId)
         {
-            AppSettings.SelectedOdometerId = odometerId;
             // Single throws if the id is not in OdometersList, for example a test id while
             // ShowRabbitTest is off.
             this.SelectedOdometer = this.OdometersList.Single(o=>o.Id == odometerId);
+            AppSettings.SelectedOdometerId = odometerId;
             this.SelectedOdometerChanged?.Invoke(this,this.SelectedOdometer);
         }
 
