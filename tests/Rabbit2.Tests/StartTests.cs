@@ -50,6 +50,7 @@ namespace Rabbit2.Tests
                 finally
                 {
                     host.Kill(true);
+                    host.WaitForExit();
                 }
             }
         }
