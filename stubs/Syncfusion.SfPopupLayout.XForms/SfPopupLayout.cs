@@ -1,4 +1,5 @@
 // Stand-in for the Syncfusion SfPopupLayout package: a popup built from its PopupView's settings, opened by Show and closed by IsOpen = false.
+using System.Collections.Generic;
 using Xamarin.Forms;
 
 namespace Syncfusion.XForms.PopupLayout
@@ -12,6 +13,11 @@ namespace Syncfusion.XForms.PopupLayout
     {
         bool isOpen;
 
+        /// <summary>
+        /// The popups open now, in the order they opened, as the screen shows them over the page.
+        /// </summary>
+        public static readonly List<SfPopupLayout> Shown = new List<SfPopupLayout>();
+
         public PopupView PopupView { get; } = new PopupView();
 
         /// <summary>
@@ -24,8 +30,8 @@ namespace Syncfusion.XForms.PopupLayout
             {
                 if (value == isOpen) return;
                 isOpen = value;
-                if (value) PopupView.Build(this);
-                else PopupView.Content = null;
+                if (value) { PopupView.Build(this); Shown.Add(this); }
+                else { PopupView.Content = null; Shown.Remove(this); }
             }
         }
 

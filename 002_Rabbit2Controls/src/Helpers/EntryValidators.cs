@@ -48,11 +48,11 @@ namespace Rabbit2.Controls.Helpers
 
                 if (hours.Length == 1)
                 {
-                    text = "0" + hours + ':' + minutes + seconds;
+                    text = "0" + hours + ':' + minutes + ':' + seconds;
                 }
                 if (minutes.Length == 1)
                 {
-                    text = hours + ":0" + minutes + seconds;
+                    text = hours + ":0" + minutes + ':' + seconds;
                 }
             }
 
