@@ -98,6 +98,8 @@ namespace Rabbit2.Services
                 // As a pilot the absolute km value is mirrored into trip 1 only, rather than
                 // adding diffs.
                 this.OdoTrip1.SetKm(e.NewKmValue);
+                // The speed too: the local speed update skips the trips as a pilot.
+                this.OdoTrip1.Speed = this.Odometer.Speed;
             }
         }
 

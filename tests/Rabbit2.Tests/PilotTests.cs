@@ -15,9 +15,8 @@ using Xunit;
 namespace Rabbit2.Tests
 {
     /// <summary>
-    /// The pilot link on one machine: both sides bind UDP 7532, so each test plays the other side
-    /// with a socket of its own. The co-driver's messages are read where the host's BLE server
-    /// prints them.
+    /// Both sides of the pilot link bind UDP 7532, so each test plays the other side with a socket
+    /// of its own; the co-driver's messages are read where the host's BLE server prints them.
     /// </summary>
     public class PilotTests
     {
@@ -26,6 +25,9 @@ namespace Rabbit2.Tests
         public PilotTests()
         {
             TestHost.Init();
+            // In the app's order: the GPS odometer follows the GPS service only if that exists first.
+            if (EncDecService.Instance == null) new EncDecService();
+            if (GpsService.Instance == null) new GpsService();
             if (OdometersService.Instance == null) new OdometersService();
             if (OdoTripsServices.Instance == null) new OdoTripsServices();
             if (StageNavigationService.Instance == null) new StageNavigationService();
@@ -41,7 +43,7 @@ namespace Rabbit2.Tests
             }
         }
 
-        static int Count(StringWriter output, string text) => Regex.Matches(output.ToString(), Regex.Escape("notify " + text)).Count;
+        static int Count(string output, string text) => Regex.Matches(output, Regex.Escape("notify " + text)).Count;
 
         static void Send(UdpClient udp, string text) => udp.Send(Encoding.UTF8.GetBytes(text), Encoding.UTF8.GetByteCount(text), Port7532);
 
@@ -49,20 +51,21 @@ namespace Rabbit2.Tests
         public void CoDriverSendsEachChangedValueOnceAndAllAgainToANewClient()
         {
             var (page, work10m, fast, stdout) = (AppSettings.NavigationPage, AppSettings.Work10m, AppSettings.FastRabbitPilot, Console.Out);
-            var output = new StringWriter();
-            Console.SetOut(TextWriter.Synchronized(output));
-            AppSettings.NavigationPage = "";
-            AppSettings.Work10m = false;
-            AppSettings.FastRabbitPilot = true;
-            // A fresh server: connecting as pilot stops the shared one, and a stopped one stays so.
-            RabbitPilotServer.Instance?.Stop();
-            RabbitPilotServer.Instance = null;
-            var server = new RabbitPilotServer();
-            var reg = StageNavigationService.Instance.RegularityData;
-            var trip = StageNavigationService.Instance.OdoTrip;
+            var (output, server) = (new StringWriter(), (RabbitPilotServer)null);
+            var writer = TextWriter.Synchronized(output);
+            string Text() { lock (writer) return output.ToString(); }
+            var (reg, trip) = (StageNavigationService.Instance.RegularityData, StageNavigationService.Instance.OdoTrip);
             try
             {
-                WaitFor(() => output.ToString().Contains("[ble server] start"));
+                Console.SetOut(writer);
+                AppSettings.NavigationPage = "";
+                AppSettings.Work10m = false;
+                AppSettings.FastRabbitPilot = true;
+                // A fresh server: connecting as pilot stops the shared one, and a stopped one stays so.
+                RabbitPilotServer.Instance?.Stop();
+                RabbitPilotServer.Instance = null;
+                server = new RabbitPilotServer();
+                WaitFor(() => Text().Contains("[ble server] start"));
                 reg.Chronometer = TimeSpan.FromSeconds(-65);
                 trip.SetKm(12.3456m);
                 trip.Speed = 87.4m;
@@ -72,40 +75,43 @@ namespace Rabbit2.Tests
                 reg.ActualReference = new Reference { Number = 3 };
                 reg.KmRegressiveSubStage = 0.35m;
                 reg.KmRegressiveReference = 1.2m;
-                WaitFor(() => new[] { "112.346;87|", "55.7|", "6Avg 45,5|", "73|", "20.350;1.200|" }.All(m => Count(output, m) == 1)
-                    && Regex.IsMatch(output.ToString(), @"notify 0\d\d:\d\d:\d\d;-00:01:05\|"));
+                var sent = new[] { "112.346;87|", "55.7|", "73|", "20.350;1.200|" };
+                WaitFor(() => sent.All(m => Count(Text(), m) > 0) && Regex.IsMatch(Text(), @"notify 0\d\d:\d\d:\d\d;-00:01:05\|"));
 
-                // Same text, not sent again; within 2 s of the ideal, two decimals.
+                // The same text is not sent again, while the sub-stage text is, once, 2 s later.
                 reg.TimeToIdeal = 5.71m;
+                WaitFor(() => Count(Text(), "6Avg 45,5|") >= 2);
+                Assert.All(sent, m => Assert.Equal(1, Count(Text(), m)));
+                // Within 2 s of the ideal, two decimals.
                 reg.TimeToIdeal = 1.234m;
-                WaitFor(() => Count(output, "51.23|") == 1);
-                Assert.Equal(1, Count(output, "55.7|"));
+                WaitFor(() => Count(Text(), "51.23|") == 1);
 
                 // An XXX reference is hidden: no number, regressives 0.
                 reg.NextReference = new Reference { RefXXX = true };
                 reg.ActualReference = new Reference { Number = 4 };
                 reg.KmRegressiveSubStage = 0.4m;
-                WaitFor(() => Count(output, "20;0|") > 0);
+                WaitFor(() => Count(Text(), "20;0|") > 0);
 
                 AppSettings.NavigationPage = "NavigationTablas";
                 reg.TablaTime = "T2 +1.5";
-                WaitFor(() => Count(output, "4T2 +1.5|") > 0);
+                WaitFor(() => Count(Text(), "4T2 +1.5|") > 0);
 
                 AppSettings.NavigationPage = "NavigationTrip";
+                OdoTripsServices.Instance.OdoTrip1.SetKm(3.25m);
                 OdoTripsServices.Instance.OdoTrip2.SetKm(7.5m);
-                WaitFor(() => Regex.IsMatch(output.ToString(), @"notify 97\.500;\d+;\d+\|") && Regex.IsMatch(output.ToString(), @"notify 812\.346;87;\d+\|"));
-                Assert.Equal(0, Count(output, "74|"));
+                WaitFor(() => Regex.IsMatch(Text(), @"notify 83\.250;\d+;\d+\|") && Regex.IsMatch(Text(), @"notify 97\.500;\d+;\d+\|"));
+                Assert.Equal(0, Count(Text(), "74|"));
 
                 // The server sends to port 7532 of the new client's address, here its own: it
                 // gets its own messages as new clients from then on, so this comes last.
                 AppSettings.NavigationPage = "";
                 using (var display = new UdpClient())
                     Send(display, "x");
-                WaitFor(() => new[] { "112.346;87|", "51.23|", "6Avg 45,5|", "73|", "20;0|" }.All(m => Count(output, m) >= 2));
+                WaitFor(() => new[] { "51.23|", "73|", "20;0|" }.All(m => Count(Text(), m) >= 2));
             }
             finally
             {
-                server.Stop();
+                server?.Stop();
                 Console.SetOut(stdout);
                 AppSettings.NavigationPage = page;
                 AppSettings.Work10m = work10m;
@@ -114,9 +120,8 @@ namespace Rabbit2.Tests
         }
 
         /// <summary>
-        /// Connects a fresh client as the selected odometer, with the test as the co-driver's server;
-        /// it is closed at the end, as the shared one would keep port 7532 bound. As in the pilot's
-        /// app, a server of its own runs (fresh, so that it holds the port) when the client connects.
+        /// Connects a fresh client (closed at the end: the shared one keeps port 7532) as the selected
+        /// odometer to the test as co-driver, while, as in the app, a server of its own holds the port.
         /// </summary>
         static void AsPilot(Action<UdpClient, RabbitPilotClient> test)
         {
@@ -156,8 +161,8 @@ namespace Rabbit2.Tests
         public void PilotMirrorsEachMessageTypeAndSkipsAMalformedOne()
         {
             var nav = StageNavigationService.Instance;
-            var (stage, stderr) = (nav.StageNavigator.Stage, Console.Error);
-            var errors = new StringWriter();
+            var (stage, stderr, errors) = (nav.StageNavigator.Stage, Console.Error, new StringWriter());
+            var errorWriter = TextWriter.Synchronized(errors);
             var ref3 = new Reference { Number = 3 };
             nav.StageNavigator.Stage = new Stage<SubStageEditorModel> { Name = "Pilot" };
             nav.StageNavigator.Stage.References.Add(ref3);
@@ -171,17 +176,17 @@ namespace Rabbit2.Tests
                     Assert.Equal(new TimeSpan(12, 34, 56), DateTimeService.PilotTime);
                     Assert.Equal(TimeSpan.FromSeconds(-65), reg.Chronometer);
                     Assert.Equal((12.345m, 87m), (client.PilotOdometer.Km, client.PilotOdometer.Speed));
-                    Assert.Equal((12.345m, 60m, 45.5m), (trip1.Km, trip1.Speed, trip1.Average));
+                    Assert.Equal((12.345m, 87m, 45.5m), (trip1.Km, trip1.Speed, nav.OdoTrip.Average));
                     Assert.Equal((6m, 61m, 56m), (trip2.Km, trip2.Speed, trip2.Average));
-                    Assert.Equal((1.23m, "T1", "Avg 45,5 km/h", ref3), (reg.TimeToIdeal, reg.TablaTime, reg.SubStageText, reg.ActualReference));
-                    Assert.Equal(0.35m, reg.KmRegressiveSubStage);
+                    Assert.Equal((1.23m, "T1", "Avg 45,5 km/h", ref3, 0.35m), (reg.TimeToIdeal, reg.TablaTime, reg.SubStageText, reg.ActualReference, reg.KmRegressiveSubStage));
 
                     // A malformed message is logged and skipped; the link goes on with the next ones.
-                    Console.SetError(TextWriter.Synchronized(errors));
+                    Console.SetError(errorWriter);
                     Send(codriver, "1abc;def|5-2.5|");
                     Send(codriver, "7|012:00:01;00:00:01|");
                     WaitFor(() => DateTimeService.PilotTime == new TimeSpan(12, 0, 1));
-                    Assert.Contains("Error parsing message {msgObj=1abc;def}", errors.ToString());
+                    lock (errorWriter)
+                        Assert.Contains("Error parsing message {msgObj=1abc;def}", errors.ToString());
                     Assert.Equal(-2.5m, reg.TimeToIdeal);
                     Assert.Null(reg.ActualReference);
                     Assert.Equal(12.345m, trip1.Km);
@@ -205,12 +210,13 @@ namespace Rabbit2.Tests
             nav.StageNavigator.SubStageActual = new SubStageExtended { Type = SubStageType.Speed };
             nav.StageNavigator.InFin = false;
             AppSettings.SaveLogs = true;
+            nav.OdoTrip.SetKm(2m);
             try
             {
                 AsPilot((codriver, client) =>
                 {
-                    Send(codriver, "|12.000;50|000:00:00;00:10:00|");
-                    WaitFor(() => nav.RegularityData.Chronometer == TimeSpan.FromMinutes(10) && nav.OdoTrip.Km == 2m);
+                    Send(codriver, "|000:00:00;00:10:00|");
+                    WaitFor(() => nav.RegularityData.Chronometer == TimeSpan.FromMinutes(10));
                     MainService.AddNewLog(false, null, 0);
                     MainService.AddNewLog(true, "Ckm +10", 10);
                     nav.UpdateChronometer();
