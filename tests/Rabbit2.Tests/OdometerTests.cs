@@ -46,6 +46,8 @@ namespace Rabbit2.Tests
 
             public Box()
             {
+                // The port may still be closing from an earlier link.
+                listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 listener.Start();
                 OdometersService.Instance.RabbitTestOdometer.ConnectBoxTcp("127.0.0.1");
                 client = listener.AcceptTcpClient();
