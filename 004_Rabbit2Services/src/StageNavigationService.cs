@@ -65,6 +65,10 @@ namespace Rabbit2.Services
                 nav.CalcTrechoAtual();
                 nav.CalcIdeal(out decimal? timeToIdeal, out TimeSpan? timeToNextSubStage);
                 reg.TimeToIdeal = timeToIdeal ?? 0;
+                // The sound alerts follow the same tick: late asks to go faster, early slower.
+                if (timeToIdeal != null)
+                    SoundService.Instance?.AlertDelayedOrAdvanced(timeToIdeal.Value);
+                SoundService.Instance?.SoundKmRevertedOrPausedWarning();
                 reg.SubStageText = nav.GetSubStageActualText();
 
                 nav.GetActualReference(out Reference actualRef, out Reference nextRef);

@@ -37,6 +37,7 @@ namespace Rabbit2.Tests
             if (GpsService.Instance == null) new GpsService();
             if (OdometersService.Instance == null) new OdometersService();
             if (OdoTripsServices.Instance == null) new OdoTripsServices();
+            if (SoundService.Instance == null) new SoundService();
             if (StageNavigationService.Instance == null) new StageNavigationService();
             if (BoxButtonsService.Instance == null) new BoxButtonsService();
             if (AutoAdjustByGpsService.Instance == null) new AutoAdjustByGpsService();
@@ -114,6 +115,20 @@ namespace Rabbit2.Tests
             Trip.SetKm(8m);
             Nav.UpdateChronometer();
             Assert.InRange(reg.TimeToIdeal, -60m, -59m);
+            // While early, the tick sounds the go-slower alert once its interval has passed.
+            Set(nameof(SilenceMode), false);
+            Set(nameof(SoundDelayedOrAdvanced), true);
+            var stdout = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                Assert.True(WaitFor(() => { Nav.UpdateChronometer(); return output.ToString().Contains("[sound] play GoSlow"); }));
+            }
+            finally
+            {
+                Console.SetOut(stdout);
+            }
 
             stage.StartTime = DateTimeService.Now.AddMinutes(5);
             Nav.UpdateChronometer();
