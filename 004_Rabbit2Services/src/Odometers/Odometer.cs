@@ -48,11 +48,8 @@ namespace Rabbit2.Services.Odometers
             set
             {
                 // Only a real change is reported, so listeners save the factor once per change.
-                if (_R != value)
-                {
-                    SetField(ref _R, value);
+                if (SetField(ref _R, value))
                     OnRUpdated?.Invoke(this, EventArgs.Empty);
-                }
             }
         }
 

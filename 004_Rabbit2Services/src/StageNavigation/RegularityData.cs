@@ -20,8 +20,7 @@ namespace Rabbit2.Services.StageNavigation
             get { return _Chronometer; }
             set
             {
-                if (_Chronometer != value)
-                    SetField(ref _Chronometer, value);
+                SetField(ref _Chronometer, value);
                 // Whole seconds with the sign, e.g. -00:04:10.5 shows "-04:10" and 1:02:03 shows
                 // "1:02:03".
                 TimeSpan abs = value.Duration();
@@ -33,11 +32,7 @@ namespace Rabbit2.Services.StageNavigation
         public string ChronometerShortText
         {
             get { return _ChronometerShortText; }
-            private set
-            {
-                if (_ChronometerShortText != value)
-                    SetField(ref _ChronometerShortText, value);
-            }
+            private set { SetField(ref _ChronometerShortText, value); }
         }
 
         private decimal _TimeToIdeal;
@@ -49,8 +44,7 @@ namespace Rabbit2.Services.StageNavigation
             get { return _TimeToIdeal; }
             set
             {
-                if (_TimeToIdeal != value)
-                    SetField(ref _TimeToIdeal, value);
+                SetField(ref _TimeToIdeal, value);
                 // Tenths, or hundredths when ShowCentsOfSecondsInIdealTime is on, e.g. "+1.2", "-0.4".
                 TimeToIdealText = (value > 0 ? "+" : "") + value.ToString(AppSettings.ShowCentsOfSecondsInIdealTime ? "f2" : "f1");
             }
@@ -60,77 +54,49 @@ namespace Rabbit2.Services.StageNavigation
         public string TimeToIdealText
         {
             get { return _TimeToIdealText; }
-            private set
-            {
-                if (_TimeToIdealText != value)
-                    SetField(ref _TimeToIdealText, value);
-            }
+            private set { SetField(ref _TimeToIdealText, value); }
         }
 
         private string _TablaTime;
         public string TablaTime
         {
             get { return _TablaTime; }
-            set
-            {
-                if (_TablaTime != value)
-                    SetField(ref _TablaTime, value);
-            }
+            set { SetField(ref _TablaTime, value); }
         }
 
         private string _SubStageText;
         public string SubStageText
         {
             get { return _SubStageText; }
-            set
-            {
-                if (_SubStageText != value)
-                    SetField(ref _SubStageText, value);
-            }
+            set { SetField(ref _SubStageText, value); }
         }
 
         private Reference _ActualReference;
         public Reference ActualReference
         {
             get { return _ActualReference; }
-            set
-            {
-                if (_ActualReference != value)
-                    SetField(ref _ActualReference, value);
-            }
+            set { SetField(ref _ActualReference, value); }
         }
 
         private Reference _NextReference;
         public Reference NextReference
         {
             get { return _NextReference; }
-            set
-            {
-                if (_NextReference != value)
-                    SetField(ref _NextReference, value);
-            }
+            set { SetField(ref _NextReference, value); }
         }
 
         private decimal _KmRegressiveSubStage;
         public decimal KmRegressiveSubStage
         {
             get { return _KmRegressiveSubStage; }
-            set
-            {
-                if (_KmRegressiveSubStage != value)
-                    SetField(ref _KmRegressiveSubStage, value);
-            }
+            set { SetField(ref _KmRegressiveSubStage, value); }
         }
 
         private decimal _KmRegressiveReference;
         public decimal KmRegressiveReference
         {
             get { return _KmRegressiveReference; }
-            set
-            {
-                if (_KmRegressiveReference != value)
-                    SetField(ref _KmRegressiveReference, value);
-            }
+            set { SetField(ref _KmRegressiveReference, value); }
         }
     }
 }
