@@ -26,13 +26,7 @@ namespace Rabbit2.Tests
     {
         public ControlsTests()
         {
-            TestHost.Init();
-            // Shared singletons, in the order MainService starts them, made only when missing.
-            if (SoundService.Instance == null) new SoundService();
-            if (GpsService.Instance == null) new GpsService();
-            if (OdometersService.Instance == null) new OdometersService();
-            if (StageNavigationService.Instance == null) new StageNavigationService();
-            if (BoxButtonsService.Instance == null) new BoxButtonsService();
+            TestHost.StartServices();
             MainService.InitDbs(TestHost.Home);
         }
 

@@ -32,14 +32,7 @@ namespace Rabbit2.Tests
 
         public NavigationTests()
         {
-            TestHost.Init();
-            if (EncDecService.Instance == null) new EncDecService();
-            if (GpsService.Instance == null) new GpsService();
-            if (OdometersService.Instance == null) new OdometersService();
-            if (OdoTripsServices.Instance == null) new OdoTripsServices();
-            if (SoundService.Instance == null) new SoundService();
-            if (StageNavigationService.Instance == null) new StageNavigationService();
-            if (BoxButtonsService.Instance == null) new BoxButtonsService();
+            TestHost.StartServices();
             if (AutoAdjustByGpsService.Instance == null) new AutoAdjustByGpsService();
             MainService.InitDbs(TestHost.Home);
             var race = Nav.StageNavigator.Race;

@@ -20,11 +20,7 @@ namespace Rabbit2.Tests
 
         public OdometerTests()
         {
-            TestHost.Init();
-            if (EncDecService.Instance == null) new EncDecService();
-            // GPS service first, as at start-up, so the GPS odometer follows its positions.
-            if (GpsService.Instance == null) new GpsService();
-            if (OdometersService.Instance == null) new OdometersService();
+            TestHost.StartServices();
             odo = OdometersService.Instance;
         }
 

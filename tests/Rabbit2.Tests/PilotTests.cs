@@ -24,13 +24,7 @@ namespace Rabbit2.Tests
 
         public PilotTests()
         {
-            TestHost.Init();
-            // In the app's order: the GPS odometer follows the GPS service only if that exists first.
-            if (EncDecService.Instance == null) new EncDecService();
-            if (GpsService.Instance == null) new GpsService();
-            if (OdometersService.Instance == null) new OdometersService();
-            if (OdoTripsServices.Instance == null) new OdoTripsServices();
-            if (StageNavigationService.Instance == null) new StageNavigationService();
+            TestHost.StartServices();
         }
 
         static void WaitFor(Func<bool> condition)

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Rabbit2.Host;
+using Rabbit2.Services;
 using Xunit;
 
 // The services are singletons, so the test classes run one at a time.
@@ -20,6 +21,23 @@ namespace Rabbit2.Tests
             Directory.CreateDirectory(Home);
             Environment.SetEnvironmentVariable("RABBIT2_HOME", Home);
             HostPlatform.Init();
+        }
+
+        /// <summary>
+        /// The shared services, each made only when missing, in the order MainService starts them:
+        /// the GPS odometer follows the GPS service and the navigation the trips only if those
+        /// exist first.
+        /// </summary>
+        public static void StartServices()
+        {
+            Init();
+            if (SoundService.Instance == null) new SoundService();
+            if (EncDecService.Instance == null) new EncDecService();
+            if (GpsService.Instance == null) new GpsService();
+            if (OdometersService.Instance == null) new OdometersService();
+            if (OdoTripsServices.Instance == null) new OdoTripsServices();
+            if (StageNavigationService.Instance == null) new StageNavigationService();
+            if (BoxButtonsService.Instance == null) new BoxButtonsService();
         }
     }
 }
