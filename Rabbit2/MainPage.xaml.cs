@@ -29,6 +29,8 @@ namespace Rabbit2
             lap.SetBoxButtonsEvents();
             undoAdjust.Init();
             wheelMonitor.Init();
+            // The checkpoint alert follows the GPS service from its constructor.
+            pcAlert.Content = new TalvaLioPcAlert();
         }
 
         private void MainService_TimeChanged(object sender, DateTime e)

@@ -66,33 +66,37 @@ namespace Rabbit2.Controls
 
         private void Item_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            TablaLine cell = this.BindingContext as TablaLine;
-            if (cell != null)
+            // TablaLine.Time changes on the clock tick, off the main thread; labels change on it.
+            Device.BeginInvokeOnMainThread(() =>
             {
-                if (e.PropertyName == "Km")
+                TablaLine cell = this.BindingContext as TablaLine;
+                if (cell != null)
                 {
-                    this.lblKm.Text = cell.Km.ToString("f" + (AppSettings.Work10m ? "2" : "3"));
-                }
-
-                if (e.PropertyName == "Time")
-                {
-                    // A zero time is shown as "??:??:??" here, while OnBindingContextChanged
-                    // formats zero as "00:00:00.0".
-                    if (cell.Time != System.TimeSpan.Zero)
+                    if (e.PropertyName == "Km")
                     {
-                        this.lblTime.Text = cell.Time.ToString(@"hh\:mm\:ss\.f");
+                        this.lblKm.Text = cell.Km.ToString("f" + (AppSettings.Work10m ? "2" : "3"));
                     }
-                    else
-                    {
-                        this.lblTime.Text = "??:??:??";
-                    }
-                }
 
-                if (e.PropertyName == "IsPassed")
-                {
-                    this.passedEffect.IsVisible = cell.IsPassed;
+                    if (e.PropertyName == "Time")
+                    {
+                        // A zero time is shown as "??:??:??" here, while OnBindingContextChanged
+                        // formats zero as "00:00:00.0".
+                        if (cell.Time != System.TimeSpan.Zero)
+                        {
+                            this.lblTime.Text = cell.Time.ToString(@"hh\:mm\:ss\.f");
+                        }
+                        else
+                        {
+                            this.lblTime.Text = "??:??:??";
+                        }
+                    }
+
+                    if (e.PropertyName == "IsPassed")
+                    {
+                        this.passedEffect.IsVisible = cell.IsPassed;
+                    }
                 }
-            }
+            });
         }
 
         public ICommand Line_DoubleTapped { get; set; }

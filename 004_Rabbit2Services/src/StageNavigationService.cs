@@ -30,6 +30,13 @@ namespace Rabbit2.Services
             this.StageNavigator = new StageNavigator(this.OdoTrip);
             this.StageNavigator.Race = Race<SubStageEditorModel>.LoadRace();
             this.LoadSelectedStage();
+            // From here on the chime follows the navigator into each sub-stage it enters.
+            this.StageNavigator.SubStageChanged += StageNavigator_SubStageChanged;
+        }
+
+        private void StageNavigator_SubStageChanged(SubStageExtended newSubStage)
+        {
+            SoundService.Instance?.BeepChangeSubStage();
         }
 
         /// <summary>
@@ -50,6 +57,14 @@ namespace Rabbit2.Services
         /// </summary>
         public void UpdateChronometer()
         {
+            // The countdown speaks the seconds left to its time of day, as pilot too, and ends
+            // there (with no countdown set this clears nothing).
+            var countdownLeft = AppSettings.TimeCountdown - DateTimeService.Now.TimeOfDay.TotalSeconds;
+            if (countdownLeft > 0)
+                SoundService.Instance?.AlertTimeCountdown((decimal)countdownLeft.Value);
+            else
+                AppSettings.TimeCountdown = null;
+
             if (AppSettings.IsConnectedAsPilot)
                 return;
 

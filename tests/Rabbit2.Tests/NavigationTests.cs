@@ -45,6 +45,16 @@ namespace Rabbit2.Tests
             restore.ForEach(a => a());
         }
 
+        // Standard output, where sounds and speech go, until Dispose.
+        StringWriter Output()
+        {
+            var stdout = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(TextWriter.Synchronized(output));
+            restore.Add(() => Console.SetOut(stdout));
+            return output;
+        }
+
         // Sets the setting when a value is given; Dispose puts the old value back either way.
         void Set(string setting, object value = null)
         {
@@ -88,11 +98,15 @@ namespace Rabbit2.Tests
             Set(nameof(IdealOdometer), false);
             Set(nameof(Units), "Km/h");
             Set(nameof(ShowCentsOfSecondsInIdealTime), false);
+            Set(nameof(SilenceMode), false);
             // 0-5 km at 60 (0:00-5:00), 5-10 at 30 (5:00-15:00), then a link at 40; started 10 min ago.
             var stage = NewStage("REG", DateTimeService.Now.AddMinutes(-10), (Speed, 0, 5, 60), (Speed, 5, 10, 30), (Link, 10, 12, 40));
+            stage.References.Add(new Reference { Number = 1, Km = 6.5m });
+            stage.References.Add(new Reference { Number = 2, Km = 7.6m });
             Navigate(stage);
             var reg = Nav.RegularityData;
             Trip.Speed = 0;
+            var output = Output();
 
             // At 7 km the ideal time is 5:00 + 2 km at 30 km/h = 9:00, so a minute late.
             Trip.SetKm(7m);
@@ -103,25 +117,24 @@ namespace Rabbit2.Tests
             Assert.Equal("V30>D40", reg.SubStageText);
             Assert.InRange(reg.TimeToIdeal, 60m, 61m);
             Assert.StartsWith("+60.", reg.TimeToIdealText);
+            // Entering sub-stage 2 chimes; the next reference is 0.6 km on.
+            Assert.Contains("[sound] play BeepChangeSubStage", output.ToString());
+            Assert.Equal(0.6m, reg.KmRegressiveReference);
 
-            // At 8 km the ideal time is 11:00, so a minute early.
+            // At 8 km the ideal time is 11:00, so a minute early, and no reference is left.
             Trip.SetKm(8m);
             Nav.UpdateChronometer();
             Assert.InRange(reg.TimeToIdeal, -60m, -59m);
+            Assert.Equal(0m, reg.KmRegressiveReference);
             // While early, the tick sounds the go-slower alert once its interval has passed.
-            Set(nameof(SilenceMode), false);
             Set(nameof(SoundDelayedOrAdvanced), true);
-            var stdout = Console.Out;
-            var output = new StringWriter();
-            Console.SetOut(output);
-            try
-            {
-                Assert.True(WaitFor(() => { Nav.UpdateChronometer(); return output.ToString().Contains("[sound] play GoSlow"); }));
-            }
-            finally
-            {
-                Console.SetOut(stdout);
-            }
+            Assert.True(WaitFor(() => { Nav.UpdateChronometer(); return output.ToString().Contains("[sound] play GoSlow"); }));
+
+            // A countdown 1.5 s ahead speaks its last second and ends once its time is reached.
+            restore.Add(() => TimeCountdown = null);
+            TimeCountdown = DateTimeService.Now.TimeOfDay.TotalSeconds + 1.5;
+            Assert.True(WaitFor(() => { Nav.UpdateChronometer(); return TimeCountdown == null; }));
+            Assert.Contains("Speak: 1" + Environment.NewLine, output.ToString());
 
             stage.StartTime = DateTimeService.Now.AddMinutes(5);
             Nav.UpdateChronometer();

@@ -1,7 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
+using Crono.Db;
+using TalvaLio.Common.Models;
 using Xunit;
 
 namespace Rabbit2.Tests
@@ -9,7 +13,7 @@ namespace Rabbit2.Tests
     public class StartTests
     {
         [Fact]
-        public void AppStartedInTheHostShowsTheTimeInTheTopBar()
+        public void AppStartedInTheHostShowsTheTimeInTheTopBarAndTheCheckpointItStandsIn()
         {
             // The host stand-in runs the app in its own process, as the phone's head would.
             var outDir = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
@@ -27,15 +31,20 @@ namespace Rabbit2.Tests
                 UseShellExecute = false,
             };
             psi.Environment["RABBIT2_HOME"] = home;
-            psi.Environment.Remove("RABBIT2_GPS_TRACK");
+            // A checkpoint stored by the race-timing upload, in the app's local data folder, and
+            // a GPS standing in it.
+            psi.Environment["XDG_DATA_HOME"] = home;
+            new CronoDb(home).AddPcsAsync(new List<Pc> { new Pc { Id = 1, Name = "PC START", Latitude = 40, Longitude = -3.7, RadioTolerance = 0.05 } }).Wait();
+            psi.Environment["RABBIT2_GPS_TRACK"] = Path.Combine(home, "track.csv");
+            File.WriteAllLines(psi.Environment["RABBIT2_GPS_TRACK"], Enumerable.Repeat("40,-3.7,0,0", 30));
 
             using (var host = Process.Start(psi))
             {
                 try
                 {
                     var deadline = DateTime.Now.AddSeconds(30);
-                    string shown = null;
-                    while (shown == null && DateTime.Now < deadline)
+                    string shown = null, checkpoint = null;
+                    while ((shown == null || checkpoint == null) && DateTime.Now < deadline)
                     {
                         var line = host.StandardOutput.ReadLine();
                         if (line == null)
@@ -44,8 +53,11 @@ namespace Rabbit2.Tests
                         var match = Regex.Match(line, @"(^| )(\d\d:\d\d:\d\d) \|");
                         if (match.Success && Math.Abs((DateTime.Now.TimeOfDay - TimeSpan.Parse(match.Groups[2].Value)).TotalSeconds) < 5)
                             shown = line;
+                        if (line.Contains(" | PC START"))
+                            checkpoint = line;
                     }
                     Assert.NotNull(shown);
+                    Assert.NotNull(checkpoint);
                 }
                 finally
                 {

@@ -117,10 +117,13 @@ namespace Rabbit2.Services.Db
         /// </summary>
         public Task<int> DeleteLogs(string stage)
         {
-            lock (TimesAdjustsAlert)
+            Device.BeginInvokeOnMainThread(() =>
             {
-                TimesAdjustsAlert.Clear();
-            }
+                lock (TimesAdjustsAlert)
+                {
+                    TimesAdjustsAlert.Clear();
+                }
+            });
             return database.ExecuteAsync("DELETE FROM [LogTime] WHERE Stage = ?", stage);
         }
 

@@ -545,6 +545,8 @@ namespace Rabbit2.Services.StageNavigation
         {
             actualRef = null;
             nextRef = null;
+            // With no next reference there is no distance left to one.
+            KmRegressiveReference = 0;
             if (Stage != null && Stage.References != null && SubStageActual != null && odoTrip != null)
             {
                 // Finds the reference at the current km within the current sub-stage. The next
