@@ -106,6 +106,8 @@ namespace Rabbit2.Services
         public void Dispose()
         {
             OdoTripsServices.Instance = null;
+            OdometersService.Instance.SelectedOdometerChanged -= OdometersService_SelectedOdometerChanged;
+            this.Odometer.OnDataUpdated -= Odometer_OnDataUpdated;
         }
     }
 }

@@ -462,10 +462,10 @@ namespace Rabbit2.Services
                 }
                 else
                 {
-                    this.SelectedOdometer.IsCalibrating = true;
+                    OdometersList[i].IsCalibrating = true;
                     OdometersList[i].Km = km; 
                     OdometersList[i].TriggerDataUpdated(newKm, newKmDiff);
-                    this.SelectedOdometer.IsCalibrating = false;
+                    OdometersList[i].IsCalibrating = false;
                 }
             }
             // Records the resulting R values with a tag for the history.

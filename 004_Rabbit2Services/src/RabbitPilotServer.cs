@@ -204,22 +204,33 @@ namespace Rabbit2.Services
                 var bytes = udpServer.EndReceive(ar, ref remoteIpEndPoint);
 
                 // Clients are keyed by address only, so one device sending from several ports is
-                // stored once.
-                if (!updClients.Any(x => x.Address.Equals(remoteIpEndPoint.Address)))
+                // stored once. The send loop reads the list under the same lock.
+                lock (updClients)
                 {
-                    // Replies always go to the fixed port, not to the sender's source port.
-                    remoteIpEndPoint.Port = RabbitPilotTcpPort;
-                    updClients.Add(remoteIpEndPoint);
+                    if (!updClients.Any(x => x.Address.Equals(remoteIpEndPoint.Address)))
+                    {
+                        // Replies always go to the fixed port, not to the sender's source port.
+                        remoteIpEndPoint.Port = RabbitPilotTcpPort;
+                        updClients.Add(remoteIpEndPoint);
+                    }
                 }
 
                 NewClientConnected(null, null);
-                // Re-arms the receive for the next datagram; if anything above throws, receiving
-                // stops for good.
+                // Re-arms the receive for the next datagram.
                 udpServer.BeginReceive(new AsyncCallback(UpdDataReceived), null);
            }
             catch
             {
-
+                // A failed receive is re-armed too while the server runs; once stopped, the closed
+                // socket ends it.
+                try
+                {
+                    if (broadcasting)
+                        udpServer.BeginReceive(new AsyncCallback(UpdDataReceived), null);
+                }
+                catch
+                {
+                }
             }
         }
 
@@ -491,7 +502,12 @@ namespace Rabbit2.Services
                 {
                     if (udpServer != null && updClients.Count > 0)
                     {
-                        foreach (var ip in updClients)
+                        // A copy taken under the lock, so a display registering meanwhile does not
+                        // break the loop.
+                        IPEndPoint[] clients;
+                        lock (updClients)
+                            clients = updClients.ToArray();
+                        foreach (var ip in clients)
                         {
                             try
                             {

@@ -236,11 +236,11 @@ namespace Rabbit2.Services
             // lastTimeCountdown starts at 0. After reaching 0 the next value is not spoken.
             if (lastTimeCountdown != 0 && lastTimeCountdown != time)
             {
-                // Announces 30, 20 and 15, then every second from 10 down. Zero and negative
-                // values also pass the <= 10 test.
+                // Announces 30, 20 and 15, then every second from 10 down to 1; the zero is
+                // spoken once, after "1", below.
                 if (time == 30 || time == 20 || time == 15)
                     Speak($"{time}");
-                else if (time <= 10)
+                else if (time <= 10 && time > 0)
                 {
                     Speak($"{time}");
 

@@ -104,9 +104,8 @@ namespace Rabbit2.Services
             try
             {
                 gpsTime = e.UtcDateTime.ToLocalTime();
-                // Throttles to one record per distinct clock second; comparing only the Second
-                // field also treats two fixes exactly one minute apart as duplicates.
-                if (AppSettings.TalvaLioIsRegistered && !this.lastPositionRecorded.Second.Equals(gpsTime.Second))
+                // Throttles to one record per distinct clock second.
+                if (AppSettings.TalvaLioIsRegistered && this.lastPositionRecorded.Ticks / TimeSpan.TicksPerSecond != gpsTime.Ticks / TimeSpan.TicksPerSecond)
                 {
                     this.SetOdometerStatus(gpsTime, e.Accuracy);
                     // The accuracy value is cast to int and written in the satellites field.
@@ -138,11 +137,10 @@ namespace Rabbit2.Services
             data2Send.Append(",");
             data2Send.Append(lon.ToString("f6", TalvaLioCronoService.enUS));                     //lon
             data2Send.Append(",");
-            // Date and time use the current culture, without the en-US culture the numeric fields
-            // get.
-            data2Send.Append(dateTime.ToString("ddMMyy"));                                      //date
+            // Date and time in en-US too, so the year is the Gregorian one whatever the device's calendar.
+            data2Send.Append(dateTime.ToString("ddMMyy", TalvaLioCronoService.enUS));           //date
             data2Send.Append(",");
-            data2Send.Append(dateTime.ToString("HHmmssff"));                                    //time
+            data2Send.Append(dateTime.ToString("HHmmssff", TalvaLioCronoService.enUS));         //time
             data2Send.Append(",");
             data2Send.Append(speed.ToString("f1", TalvaLioCronoService.enUS));                   //speed
             data2Send.Append(",");
@@ -207,6 +205,10 @@ namespace Rabbit2.Services
                             this.sendStatusTextColor = Color.LightGreen;
                         }
                    
+                    }
+                    catch (Exception ex)
+                    {
+                        ErrorLogger.TrackError(new Exception("TalvaLioCronoService_CheckInternetAndSendData ERROR!", ex));
                     }
                     finally
                     {

@@ -152,7 +152,11 @@ namespace Rabbit2.Tests
             using (var server = new CronoServer(HttpStatusCode.OK, "[{\"Id\":1,\"MessageType\":1,\"Subject\":\"CpList\",\"Body\":" + Newtonsoft.Json.JsonConvert.ToString(pcs) + "}]"))
             {
                 AppSettings.TalvaLioIsRegistered = true;
+                // On a device whose calendar is not the Gregorian one too.
+                var culture = CultureInfo.CurrentCulture;
+                CultureInfo.CurrentCulture = new CultureInfo("th-TH");
                 var lines = new[] { Position(41.123456, -8.654321), Position(41.123556, -8.654421), Position(-0.5, 0.25) };
+                CultureInfo.CurrentCulture = culture;
                 Assert.Equal(lines, Queued(3));
 
                 var service = new TalvaLioCronoService();

@@ -165,6 +165,14 @@ namespace Rabbit2.Tests
             Assert.Equal(1, last.Number);
             vm.RemoveSubStageAt(5);
             Assert.Single(vm.SubStages);
+
+            // Rows added one after the other take the next places, and a new stage is saved with its row.
+            SubStageEditorModel second = null, third = null;
+            Ui(() => { second = vm.AddNewSubStage(); third = vm.AddNewSubStage(); });
+            Assert.Equal(new[] { last, second, third }, vm.SubStages);
+            Assert.Equal(3, third.Number);
+            Ui(() => vm.AddNewStage());
+            Assert.Single(Race<SubStageEditorModel>.LoadRace().Stages.Last().SubStages);
         }
 
         [Fact]

@@ -149,6 +149,9 @@ namespace Rabbit2.Tests
                 services.SelectOdometer(selected);
             }
             Assert.False(AppSettings.IsConnectedAsPilot);
+            // The receive that the closed socket ends does not bring the link back.
+            Thread.Sleep(200);
+            Assert.Equal(ConnectionStatus.NotConnected, client.ConnectionStatus);
         }
 
         [Fact]

@@ -224,8 +224,9 @@ namespace Rabbit2.Services.Helpers
                 {
                     String filePath = Path.Combine(rbkFolder, entry.Name);
                     using (var fileStream = CrossSystemIO.Instance.FileCreate(filePath))
+                    using (var entryStream = entry.Open())
                     {
-                        entry.Open().CopyTo(fileStream);
+                        entryStream.CopyTo(fileStream);
                     }
                 }
             }

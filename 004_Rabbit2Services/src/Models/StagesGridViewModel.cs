@@ -123,14 +123,10 @@ namespace Rabbit2.Services.Models
                 newRow.TimeIni = SubStages[index - 1].TimeFin;
             }
 
-            // The insert is queued on the UI thread, so the row may not yet be in SubStages when
-            // this returns and the catch only sees exceptions thrown while queueing.
+            // The row is in SubStages when this returns, so the next index, number and save see it.
             try
             {
-                Device.BeginInvokeOnMainThread(() =>
-                {
-                    SubStages.Insert(index, newRow);
-                });
+                SubStages.Insert(index, newRow);
             }
             catch (ArgumentOutOfRangeException ex)
             {

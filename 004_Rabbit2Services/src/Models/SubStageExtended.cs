@@ -24,6 +24,7 @@ namespace Rabbit2.Services.Models
             Speed = subStage.Speed;
             Duration = subStage.Duration;
             CalculatedField = subStage.CalculatedField;
+            IsRefExt = subStage.IsRefExt;
         }
 
         private int _Number;

@@ -112,9 +112,8 @@ namespace Rabbit2.Services.Odometers {
         void ConnectBox2Ble(string deviceName) {
             if (ble.State != BluetoothState.On) throw new Exception("Bluetooth not active!");
             device = null;
-            // A handler is added on every call and never removed, so repeated connects leave
-            // earlier handlers on the shared adapter.
-            adapter.DeviceDiscovered += (s, a) => {
+            // The handler is removed once the scan ends, so repeated connects leave none behind.
+            EventHandler<DeviceEventArgs> discovered = (s, a) => {
                 if (a.Device.Name == deviceName) {
                     device = a.Device;
                     // Stopping the scan here ends the blocking StartScanningForDevicesAsync wait
@@ -123,22 +122,20 @@ namespace Rabbit2.Services.Odometers {
                     adapter.StopScanningForDevicesAsync().Wait();
                 }
             };
+            adapter.DeviceDiscovered += discovered;
             adapter.ScanMode = ScanMode.LowLatency;
             adapter.StartScanningForDevicesAsync().Wait();
+            adapter.DeviceDiscovered -= discovered;
             if (device == null) throw new Exception("Device " + deviceName + " not found!");
             try {
                 ConnectParameters connectParams = new ConnectParameters(false, true);
                 adapter.ConnectToDeviceAsync(device, connectParams).Wait();
                 device.UpdateConnectionInterval(Plugin.BLE.Abstractions.ConnectionInterval.High);
             } catch { throw new Exception("Can't connect to " + deviceName + "!"); }
-            adapter.DeviceConnectionLost += (s, e) => {
-                if (e != null && e.Device != null && device != null && e.Device.Id == device.Id)
-                    base.Disconnect();
-            };
-            adapter.DeviceDisconnected += (s, e) => {
-                if (e != null && e.Device != null && device != null && e.Device.Id == device.Id)
-                    base.Disconnect();
-            };
+            adapter.DeviceConnectionLost -= Adapter_DeviceLost;
+            adapter.DeviceConnectionLost += Adapter_DeviceLost;
+            adapter.DeviceDisconnected -= Adapter_DeviceLost;
+            adapter.DeviceDisconnected += Adapter_DeviceLost;
             // The serial characteristic is found by the 4 hex digits at offset 4 of its Id or
             // Uuid, matching one of the listed short ids; the first match wins and searching stops
             // at the first service that has one.
@@ -182,16 +179,21 @@ namespace Rabbit2.Services.Odometers {
             }
         }
 
+        void Adapter_DeviceLost(object s, DeviceEventArgs e) {
+            if (e != null && e.Device != null && device != null && e.Device.Id == device.Id)
+                base.Disconnect();
+        }
+
         public void ConnectBoxTcp(string serverIp, int timeoutSeconds = 10) {
             UpdateConnectionStatus(ConnectionStatus.Connecting);
             try {
                 tcpClient = new System.Net.Sockets.TcpClient();
-                // ConnectAsync is not awaited; the loop below polls Connected until it turns true
-                // or the timeout passes.
-                tcpClient.ConnectAsync(IPAddress.Parse(serverIp), RabbitBoxTcpPort);
+                // ConnectAsync is not awaited; the loop below polls Connected until it turns true,
+                // the attempt fails (a refused connection) or the timeout passes.
+                var connecting = tcpClient.ConnectAsync(IPAddress.Parse(serverIp), RabbitBoxTcpPort);
                 var start = DateTime.Now;
                 while (!tcpClient.Connected) {
-                    if (start.AddSeconds(timeoutSeconds) < DateTime.Now) {
+                    if (connecting.IsFaulted || start.AddSeconds(timeoutSeconds) < DateTime.Now) {
                         tcpClient.Close();
                         UpdateConnectionStatus(ConnectionStatus.NotConnected);
                         throw new ApplicationException("Can't connect (TCP timeout)!");
@@ -225,6 +227,8 @@ namespace Rabbit2.Services.Odometers {
                 ConnectBoxTcp(serverIp, timeoutSeconds: 1);
             } catch { }
             try {
+                // Taken off first, so a retry after an attempt with no reply subscribes it once.
+                udpClient.DataReceived -= UdpDataReceivedCheckConnection;
                 udpClient.DataReceived += UdpDataReceivedCheckConnection;
                 udpClient.Start();
                 Thread.Sleep(300);

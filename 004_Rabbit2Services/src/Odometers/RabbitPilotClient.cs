@@ -29,6 +29,7 @@ namespace Rabbit2.Services.Odometers
     {
         IPEndPoint udpServerEP = null;
         UdpClient udpClient = null;
+        bool udpReceiving = false;
 
         IAdapter adapter;
         ICharacteristic serialPort = null;
@@ -171,9 +172,9 @@ namespace Rabbit2.Services.Odometers
         }
 
         /// <summary>
-        /// Makes a plain connect attempt first and, if that throws, retries once. On success it
-        /// subscribes to notifications on the fff1 characteristic, which carries the serial-style
-        /// text stream.
+        /// Makes a plain connect attempt first and, if that throws, retries once with auto-connect
+        /// over the BLE transport. On success it subscribes to notifications on the fff1
+        /// characteristic, which carries the serial-style text stream.
         /// </summary>
         private void ConnectBLE(string deviceName, IDevice device)
         {
@@ -185,8 +186,7 @@ namespace Rabbit2.Services.Odometers
             {
                 try
                 {
-                    new ConnectParameters(autoConnect: true, forceBleTransport: true);
-                    adapter.ConnectToDeviceAsync(device).Wait();
+                    adapter.ConnectToDeviceAsync(device, new ConnectParameters(autoConnect: true, forceBleTransport: true)).Wait();
                     device.RequestMtuAsync(50);
                     device.UpdateConnectionInterval(ConnectionInterval.High);
                 }
@@ -199,7 +199,9 @@ namespace Rabbit2.Services.Odometers
 
             try
             {
+                adapter.DeviceConnectionLost -= Adapter_DeviceConnectionLost;
                 adapter.DeviceConnectionLost += Adapter_DeviceConnectionLost;
+                adapter.DeviceDisconnected -= Adapter_DeviceDisconnected;
                 adapter.DeviceDisconnected += Adapter_DeviceDisconnected;
 
                 // Gives the link a second to settle before services are read.
@@ -257,7 +259,12 @@ namespace Rabbit2.Services.Odometers
                 RabbitPilotServer.Instance?.Stop();
             if (udpClient == null)
                 udpClient = new UdpClient(7532);
-            udpClient.BeginReceive(UpdDataReceived, null);
+            // One receive chain at a time: a reconnect while it still runs starts no second one.
+            if (!udpReceiving)
+            {
+                udpReceiving = true;
+                udpClient.BeginReceive(UpdDataReceived, null);
+            }
             for (int i = 0; i < 5; i++)
             {
                 Task.Delay(500).Wait();
@@ -280,23 +287,25 @@ namespace Rabbit2.Services.Odometers
         }
 
         /// <summary>
-        /// Any datagram counts as proof of connection. Receiving is re-armed only after a
-        /// successful read, so an exception here ends UDP reception without a status change.
+        /// Any datagram read counts as proof of connection. Receiving is re-armed only after a
+        /// successful read, so an exception here ends UDP reception without a status change until
+        /// the next connect (the connection check makes one after 5 s without data) re-arms it.
         /// </summary>
         private void UpdDataReceived(IAsyncResult ar)
         {
             try
             {
-                if (ConnectionStatus != ConnectionStatus.Connected)
-                    UpdateConnectionStatus(ConnectionStatus.Connected);
                 IPEndPoint remoteEP = new IPEndPoint(IPAddress.Any, 7532);
                 Byte[] receiveBytes = udpClient.EndReceive(ar, ref remoteEP);
+                if (ConnectionStatus != ConnectionStatus.Connected)
+                    UpdateConnectionStatus(ConnectionStatus.Connected);
                 string receivedString = Encoding.UTF8.GetString(receiveBytes, 0, receiveBytes.Length);
                 EnqueueMsgPart(receivedString);
                 udpClient.BeginReceive(UpdDataReceived, null);
             }
             catch (Exception)
             {
+                udpReceiving = false;
             }
         }
 
