@@ -43,6 +43,12 @@ namespace Rabbit2
             });
         }
 
+        public override void Dispose()
+        {
+            // The checkpoint alert stops following the GPS service with the page.
+            (pcAlert.Content as TalvaLioPcAlert)?.Dispose();
+        }
+
         private void BottomButtons_OnReverseOdometerTapped()
         {
             AppSettings.ReversedKm = !AppSettings.ReversedKm;

@@ -178,7 +178,8 @@ namespace Rabbit2.Controls
                 Style = SKPaintStyle.Stroke,
                 StrokeCap = SKStrokeCap.Round,
                 StrokeJoin = SKStrokeJoin.Round,
-                BlendMode = SKBlendMode.SrcOver,
+                // The blend is kept, so the eraser's Src blend still erases at the new width.
+                BlendMode = paint.BlendMode,
 
                 Color = paint.Color,
                 StrokeWidth = paint.StrokeWidth
@@ -199,8 +200,10 @@ namespace Rabbit2.Controls
             btnPenSolid.BackgroundColor = penIsSolid ? Color.Gray : Color.Transparent;
             btnPenMarker.BackgroundColor = !penIsSolid ? Color.Gray : Color.Transparent;
 
-            // The color is applied again so its alpha matches the newly chosen pen type.
-            ChangePaintColor(paint.Color.ToFormsColor());
+            // The color is applied again so its alpha matches the newly chosen pen type; it is
+            // passed at full alpha so its button stays highlighted. The eraser keeps its paint.
+            if (paint.BlendMode != SKBlendMode.Src)
+                ChangePaintColor(paint.Color.WithAlpha(255).ToFormsColor());
         }
 
         private void EraseDraw(object obj)
@@ -322,7 +325,7 @@ namespace Rabbit2.Controls
 
                     using (SKImage image = SKImage.FromBitmap(surface))
                     {
-                        SKData d = image.Encode();
+                        using SKData d = image.Encode();
 
                         // The path must match the one read in OpenDialog. For example, RefNumber 7
                         // gives note_0007.png.

@@ -158,8 +158,10 @@ namespace Rabbit2.Controls
         private void BoxButtons_OnUpDown(object sender, int e)
         {
             // Up/down moves the value by one unit of the last shown digit, e.g. "12.30" with e = 1
-            // gives "12.31" when Work10m is set, or "12.301" from "12.300" otherwise.
-            decimal kmNewDecimal = Convert.ToDecimal(KmNew, _enUS);
+            // gives "12.31" when Work10m is set, or "12.301" from "12.300" otherwise. A value that
+            // is not a number, such as an empty one or a lone ".", is left as it is.
+            if (!decimal.TryParse(KmNew, NumberStyles.Number, _enUS, out decimal kmNewDecimal))
+                return;
 
             kmNewDecimal += e * (AppSettings.Work10m ? 0.01M : 0.001M);
 

@@ -191,6 +191,7 @@ namespace Rabbit2.Controls
             {
                 lblCrono.FontSize = 18;
                 lblClock.FontSize = 18;
+                lblAlert.FontSize = 18;
             }
         }
     }

@@ -37,9 +37,8 @@ namespace Rabbit2.Controls
                 MainService.Instance.TimeChanged += this.MainService_TimeChanged;
                 MainService.LogsDb.TimesAdjustsAlert.CollectionChanged += TimesAdjustsAlert_CollectionChanged;    
                 BindableLayout.SetItemsSource(list, MainService.LogsDb.TimesAdjustsAlert);
-                // The panel starts hidden and is shown only when the alert collection holds at
-                // least one entry.
-                this.IsVisible = false;
+                // The panel is shown only when the alert collection holds at least one entry.
+                this.IsVisible = MainService.LogsDb.TimesAdjustsAlert.Count > 0;
             }
         }
 

@@ -18,6 +18,7 @@ namespace Rabbit2.Controls {
         readonly static Color color200m = Color.FromHex("FFC369");
 
         DateTime lastClickDebouncer;
+        RoadBookLine boundItem;
 
 
         public RoadBookViewCell() {
@@ -51,7 +52,10 @@ namespace Rabbit2.Controls {
         protected override void OnBindingContextChanged() {
             base.OnBindingContextChanged();
 
-            var item = BindingContext as RoadBookLine;
+            if (boundItem != null) {
+                boundItem.PropertyChanged -= Item_PropertyChanged;
+            }
+            var item = boundItem = BindingContext as RoadBookLine;
             if (item != null) {
                 lblPartial.Text = item.KmPartial.ToString("f" + item.Decimals.ToString());
                 lblKm.Text = item.Km.ToString("f" + item.Decimals.ToString());
@@ -122,9 +126,8 @@ namespace Rabbit2.Controls {
 
                 passedEffect.IsVisible = item.IsPassed;
 
-                // Subscribed each time the binding context changes, and never removed here. A
-                // recycled cell therefore also receives events from items it showed before. The
-                // handler reads the current BindingContext, so it only ever updates the item on
+                // Subscribed each time the binding context changes; the item shown before is
+                // unsubscribed above, so a recycled cell receives events only from the item on
                 // display.
                 item.PropertyChanged += Item_PropertyChanged;
 

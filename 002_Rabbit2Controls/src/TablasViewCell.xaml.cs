@@ -11,6 +11,8 @@ namespace Rabbit2.Controls
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class TablasViewCell : ContentView
     {
+        TablaLine boundItem;
+
         public TablasViewCell()
         {
             InitializeComponent();
@@ -35,7 +37,11 @@ namespace Rabbit2.Controls
         protected override void OnBindingContextChanged()
         {
             base.OnBindingContextChanged();
-            TablaLine item = this.BindingContext as TablaLine;
+            if (boundItem != null)
+            {
+                boundItem.PropertyChanged -= Item_PropertyChanged;
+            }
+            TablaLine item = boundItem = this.BindingContext as TablaLine;
             if (item != null)
             {
                 // Two decimals when Work10m is set, otherwise three: 1.2345 shows as "1.23" or
@@ -45,8 +51,8 @@ namespace Rabbit2.Controls
 
                 this.passedEffect.IsVisible = item.IsPassed;
 
-                // Subscribes on every non-null binding context; earlier items keep their handler,
-                // which is why Item_PropertyChanged reads BindingContext rather than sender.
+                // Subscribes on every non-null binding context; the item shown before is
+                // unsubscribed above.
                 item.PropertyChanged += Item_PropertyChanged;
 
                 //DoubleTap

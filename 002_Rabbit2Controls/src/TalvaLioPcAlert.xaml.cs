@@ -15,7 +15,7 @@ using Xamarin.Forms.Xaml;
 namespace Rabbit2.Controls
 {
     [XamlCompilation(XamlCompilationOptions.Compile)]
-    public partial class TalvaLioPcAlert
+    public partial class TalvaLioPcAlert : IDisposable
     {
         /// <summary>
         /// Constructor
@@ -28,9 +28,17 @@ namespace Rabbit2.Controls
             layoutPcs.IsVisible = false;
             pcsBgAlert.IsVisible = false;
 
-            // The handler is attached at construction and never removed, so it runs on every GPS
-            // update.
+            // The handler is attached at construction and runs on every GPS update until Dispose
+            // removes it.
             GpsService.Instance.PositonChanged += Gps_PositonChanged;
+        }
+
+        /// <summary>
+        /// Detaches the GPS handler so the service no longer keeps this alert alive.
+        /// </summary>
+        public void Dispose()
+        {
+            GpsService.Instance.PositonChanged -= Gps_PositonChanged;
         }
 
         /// <summary>

@@ -49,7 +49,7 @@ namespace Rabbit2.Controls
 					view.IsVisible = false;
 				}
 			}
-			ShowHideButtons("imgBt-a", true);
+			ShowHideButtons("imgBt-a", !ReadOnly);
 			ShowHideButtons("imgBt-b", false);
 		}
 

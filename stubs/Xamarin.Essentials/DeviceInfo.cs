@@ -8,19 +8,25 @@ namespace Xamarin.Essentials
 
     public static class DeviceDisplay
     {
-        public static DisplayInfo MainDisplayInfo => new DisplayInfo(1080);
+        public static DisplayInfo MainDisplayInfo => new DisplayInfo(1080, 1);
     }
 
     public struct DisplayInfo
     {
-        public DisplayInfo(double height)
+        public DisplayInfo(double height, double density)
         {
             Height = height;
+            Density = density;
         }
 
         /// <summary>
         /// Pixels.
         /// </summary>
         public double Height { get; }
+
+        /// <summary>
+        /// Pixels per device-independent unit.
+        /// </summary>
+        public double Density { get; }
     }
 }

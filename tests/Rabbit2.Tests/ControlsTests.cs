@@ -162,6 +162,8 @@ namespace Rabbit2.Tests
                 await OnMain(lap.OpenLapDialog);
                 await Press("7", "<-", "OK");
                 Assert.Equal((12.345m, true), (Nav.OdoTrip.Km, lap.IsVisible));
+                await OnMain(BoxButtonsService.Instance.ClickedOnUp);
+                Assert.Equal("", lap.KmNew);
             }
             finally { await Press("Cancel"); lap.Dispose(); }
         });
@@ -224,17 +226,26 @@ namespace Rabbit2.Tests
                 notes.OpenDialog(new RoadBookLine { RefNumber = 7 });
                 var grid = (Grid)canvas.Parent;
                 var touch = grid.Effects.OfType<TouchEffect>().Single();
-                foreach (var (type, x) in new[] { (TouchActionType.Pressed, 20), (TouchActionType.Moved, 180), (TouchActionType.Released, 180) })
-                    touch.OnTouchAction(grid, new TouchActionEventArgs(1, type, new Point(x, 50)));
+                void Stroke(int from, int to)
+                {
+                    foreach (var (type, x) in new[] { (TouchActionType.Pressed, from), (TouchActionType.Moved, to), (TouchActionType.Released, to) })
+                        touch.OnTouchAction(grid, new TouchActionEventArgs(1, type, new Point(x, 50)));
+                }
+                void Tap(string name) => ((TapGestureRecognizer)notes.FindByName<View>(name).GestureRecognizers.Single()).SendTapped(notes.FindByName<View>(name));
+                Stroke(20, 180);
+                // The eraser, at a smaller size, clears the stroke's middle.
+                Tap("btnColorErase");
+                Tap("btnSizeM");
+                Stroke(90, 110);
                 notes.FindByName<Button>("btnOk").SendClicked();
             });
             await Settle();
             Assert.False(notes.IsVisible);
             using (var png = SKBitmap.Decode(file))
             {
-                var stroke = png.GetPixel(100, 50);
+                var stroke = png.GetPixel(50, 50);
                 Assert.True(png.Width == 200 && stroke.Red > 200 && stroke.Green == 0 && stroke.Alpha > 0);
-                Assert.Equal(0, png.GetPixel(100, 5).Alpha);
+                Assert.Equal((0, 0), (png.GetPixel(100, 5).Alpha, png.GetPixel(100, 50).Alpha));
             }
         }
 
@@ -252,7 +263,8 @@ namespace Rabbit2.Tests
 
             tulip.Reset_Tapped(null, EventArgs.Empty);
             Assert.True(tulip.GetTulipImages() == null && Spot("imgBt-a0").IsVisible);
-            Assert.Equal("imgT-a180,imgT-b0", new TulipBuilder { ReadOnly = true, Images = "imgT-a180,imgT-b0" }.GetTulipImages());
+            var readOnly = new TulipBuilder { ReadOnly = true, Images = "imgT-a180,imgT-b0" };
+            Assert.Equal(("imgT-a180,imgT-b0", false), (readOnly.GetTulipImages(), All(readOnly).Any(v => v.ClassId?.StartsWith("imgBt-") == true && ((View)v).IsVisible)));
         }
 
         [Fact]
@@ -265,10 +277,16 @@ namespace Rabbit2.Tests
             await Settle();
             var entry = All(prompt.PopupView).OfType<Entry>().Single();
             Assert.Equal((Keyboard.Numeric, "80"), (entry.Keyboard, entry.Text));
+            var grid = entry.Parent;
             entry.Text = "75";
             ButtonIn(prompt.PopupView, "OK").SendClicked();
             Assert.False(prompt.IsOpen);
             Assert.Equal(new[] { "75" }, typed);
+            // Shown again, the prompt builds its own entry and leaves the first one where it was.
+            await OnMain(prompt.Show);
+            await Settle();
+            Assert.Same(grid, entry.Parent);
+            ButtonIn(prompt.PopupView, Texts.Cancel).SendClicked();
 
             var answers = new List<bool>();
             var confirm = new SfConfirm("Reset", "Sure?", answers.Add, "Yes", "No");
@@ -295,8 +313,7 @@ namespace Rabbit2.Tests
                 return entry.Text;
             }
             Assert.Equal(new[] { "12:34:56.78", "01:5", "12:03:4", "" }, new[] { "123456789", "1.5", "12:3.4", "2599" }.Select(Type));
-            entry.Text = "1:23:45";
-            Assert.Equal("01:23:45", entry.Text);
+            Assert.Equal(new[] { "01:23:45", "01:02:3" }, new[] { "1:23:45", "1:2:3" }.Select(t => { entry.Text = t; return entry.Text; }));
         }
 
         [Fact]

@@ -48,7 +48,8 @@ namespace Rabbit2.Controls.Helpers
 
                 if (hours.Length == 1)
                 {
-                    text = "0" + hours + ':' + minutes + ':' + seconds;
+                    hours = "0" + hours;
+                    text = hours + ':' + minutes + ':' + seconds;
                 }
                 if (minutes.Length == 1)
                 {

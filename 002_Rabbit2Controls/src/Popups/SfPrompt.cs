@@ -20,7 +20,7 @@ namespace Rabbit2.Controls.Popups
 
         /// <summary>
         /// The entry is kept in a field so that Show can focus it and OK can read it; every run of
-        /// the template reuses this same instance.
+        /// the template makes a new one, as a view can have only one parent.
         /// </summary>
         Entry txtEntry;
 
@@ -50,6 +50,7 @@ namespace Rabbit2.Controls.Popups
                     lblLabel.FontSize = Device.GetNamedSize(NamedSize.Large, typeof(Label));
                 lblLabel.HorizontalTextAlignment = TextAlignment.Center;
 
+                txtEntry = new Entry();
                 txtEntry.FontSize = 35;
                 txtEntry.WidthRequest = 190;
                 if (isNumber) txtEntry.Keyboard = Keyboard.Numeric;

@@ -25,8 +25,9 @@ namespace Rabbit2.Controls.Popups
             this.PopupView.AnimationMode = AnimationMode.SlideOnTop;
             this.PopupView.ShowHeader = true;
             this.PopupView.ShowFooter = false;
-            // The popup height is 40% of the main display's height as reported by DeviceDisplay.
-            this.PopupView.HeightRequest = DeviceDisplay.MainDisplayInfo.Height * 0.4;
+            // The popup height is 40% of the main display's height as reported by DeviceDisplay,
+            // in pixels, so it is divided by the density to give device-independent units.
+            this.PopupView.HeightRequest = DeviceDisplay.MainDisplayInfo.Height / DeviceDisplay.MainDisplayInfo.Density * 0.4;
             this.PopupView.HeaderTitle = Texts.UndoAdjust;
 
             var contentTemplate = new DataTemplate(() =>
