@@ -3,7 +3,6 @@ using System.Linq;
 using Rabbit2.Services.Helpers;
 using Rabbit2.Services.Models;
 using System.Threading.Tasks;
-using Xamarin.Forms;
 
 namespace Rabbit2.Services.Models
 {
