@@ -6,15 +6,15 @@ namespace TalvaLio.Common
         public const int PcToleranceMinutes = 10;
         public const float BearingTolerance = 45;
         /// <summary>
-        /// Decimal form of the 50 m tolerance, expressed in kilometres: 5 / 100M gives 0.05.
+        /// The checkpoint tolerance in kilometres.
         /// </summary>
-        public static decimal PcToleranceInKms => 5 / 100M;
+        public static decimal PcToleranceInKms => PcToleranceInMts / 1000M;
 
         public const decimal MaxMetersPcDistanceInMts = 30;
         /// <summary>
-        /// Kilometre form of the 30 m limit: 3 / 100M gives 0.03.
+        /// The checkpoint distance limit in kilometres.
         /// </summary>
-        public static decimal MaxMetersPcDistanceInKms => 3 / 100M;
+        public static decimal MaxMetersPcDistanceInKms => MaxMetersPcDistanceInMts / 1000;
 
         /// <summary>
         /// Returns null for every race other than the single id checked below.
