@@ -1,4 +1,3 @@
-using Rabbit2.Resources.Strings;
 using Rabbit2.Services.CrossInterfaces;
 using Rabbit2.Services.Helpers;
 using Rabbit2.Services.OdoTrips;
