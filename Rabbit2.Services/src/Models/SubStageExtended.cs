@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using Rabbit2.Services.Container;
 using Rabbit2.Services.Helpers;
 using System;
 

@@ -15,7 +15,6 @@ using Plugin.BLE.Abstractions.EventArgs;
 using Rabbit2.Services.CrossInterfaces;
 using Rabbit2.Services.Helpers;
 using Rabbit2.Services.Models;
-using Rabbit2.Services.Notifications;
 using Rabbit2.Services.Odometers;
 
 namespace Rabbit2.Services.Odometers

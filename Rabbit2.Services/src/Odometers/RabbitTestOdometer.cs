@@ -1,5 +1,4 @@
 using System;
-using Rabbit2.Services.Notifications;
 using Rabbit2.Services.Odometers;
 
 namespace Rabbit2.Services.Odometers

@@ -1,5 +1,4 @@
 using Rabbit2.Resources;
-using Rabbit2.Services.FFB;
 using Rabbit2.Services.Helpers;
 using Rabbit2.Services.Models;
 using Rabbit2.Services.OdoTrips;
