@@ -50,7 +50,7 @@ namespace Rabbit2.Services
         public const string RabbitBleNotifyCharacteristicGuid = "0000fff1-0000-1000-8000-00805f9b34fb";
         public const string RabbitBleDescriptorClientConfigGuid = "00002902-0000-1000-8000-00805f9b34fb";
 
-        public const int RabbitPilotTcpPort = 7532;
+        public const int RabbitPilotUdpPort = 7532;
         UdpClient udpServer;
         List<IPEndPoint> updClients;
 
@@ -167,7 +167,7 @@ namespace Rabbit2.Services
                 try
                 {
                     // A bind failure on the port only disables the UDP path; BLE keeps working.
-                    StartTcpServer();
+                    StartUdpServer();
                 }
                 catch (Exception)
                 {
@@ -179,14 +179,13 @@ namespace Rabbit2.Services
         #region "Servers"
 
         /// <summary>
-        /// Despite the name this opens a UDP socket on RabbitPilotTcpPort and waits for datagrams
-        /// from displays.
+        /// Opens a UDP socket on RabbitPilotUdpPort and waits for datagrams from displays.
         /// </summary>
-        void StartTcpServer()
+        void StartUdpServer()
         {
             var ip = AppSettings.GetDeviceIps().FirstOrDefault();
 
-            udpServer = new UdpClient(RabbitPilotTcpPort);
+            udpServer = new UdpClient(RabbitPilotUdpPort);
             updClients = new List<IPEndPoint>();
 
             udpServer.BeginReceive(new AsyncCallback(UpdDataReceived), null);
@@ -199,7 +198,7 @@ namespace Rabbit2.Services
         {
             try
             {
-                IPEndPoint remoteIpEndPoint = new IPEndPoint(IPAddress.Any, RabbitPilotTcpPort);
+                IPEndPoint remoteIpEndPoint = new IPEndPoint(IPAddress.Any, RabbitPilotUdpPort);
                 var bytes = udpServer.EndReceive(ar, ref remoteIpEndPoint);
 
                 // Clients are keyed by address only, so one device sending from several ports is
@@ -209,7 +208,7 @@ namespace Rabbit2.Services
                     if (!updClients.Any(x => x.Address.Equals(remoteIpEndPoint.Address)))
                     {
                         // Replies always go to the fixed port, not to the sender's source port.
-                        remoteIpEndPoint.Port = RabbitPilotTcpPort;
+                        remoteIpEndPoint.Port = RabbitPilotUdpPort;
                         updClients.Add(remoteIpEndPoint);
                     }
                 }

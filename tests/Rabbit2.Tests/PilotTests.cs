@@ -20,7 +20,7 @@ namespace Rabbit2.Tests
     /// </summary>
     public class PilotTests
     {
-        static readonly IPEndPoint Port7532 = new IPEndPoint(IPAddress.Loopback, RabbitPilotServer.RabbitPilotTcpPort);
+        static readonly IPEndPoint Port7532 = new IPEndPoint(IPAddress.Loopback, RabbitPilotServer.RabbitPilotUdpPort);
 
         public PilotTests()
         {

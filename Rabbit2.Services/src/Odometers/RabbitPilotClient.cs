@@ -211,8 +211,8 @@ namespace Rabbit2.Services.Odometers
                     var chars = s.GetCharacteristicsAsync().Result;
                     if (chars == null) continue;
                     foreach (var ch in chars)
-                        if (ch.Id == new System.Guid("0000fff1-0000-1000-8000-00805f9b34fb") ||
-                            (ch.Uuid != null && ch.Uuid == "0000fff1-0000-1000-8000-00805f9b34fb"))
+                        if (ch.Id == new System.Guid(RabbitPilotServer.RabbitBleNotifyCharacteristicGuid) ||
+                            (ch.Uuid != null && ch.Uuid == RabbitPilotServer.RabbitBleNotifyCharacteristicGuid))
                         {
                             serialPort = ch;
                             break;
@@ -249,7 +249,7 @@ namespace Rabbit2.Services.Odometers
         /// </summary>
         private void ConnectUdp(string deviceName)
         {
-            udpServerEP = new IPEndPoint(IPAddress.Parse(deviceName.Replace("IP: ", "")), 7532);
+            udpServerEP = new IPEndPoint(IPAddress.Parse(deviceName.Replace("IP: ", "")), RabbitPilotServer.RabbitPilotUdpPort);
 
             // The socket is reused across reconnects because port 7532 can only be bound once.
             // This device's own pilot server holds the port too; as a pilot it has nothing to
@@ -257,7 +257,7 @@ namespace Rabbit2.Services.Odometers
             if (udpClient == null)
                 RabbitPilotServer.Instance?.Stop();
             if (udpClient == null)
-                udpClient = new UdpClient(7532);
+                udpClient = new UdpClient(RabbitPilotServer.RabbitPilotUdpPort);
             // One receive chain at a time: a reconnect while it still runs starts no second one.
             if (!udpReceiving)
             {
@@ -294,7 +294,7 @@ namespace Rabbit2.Services.Odometers
         {
             try
             {
-                IPEndPoint remoteEP = new IPEndPoint(IPAddress.Any, 7532);
+                IPEndPoint remoteEP = new IPEndPoint(IPAddress.Any, RabbitPilotServer.RabbitPilotUdpPort);
                 Byte[] receiveBytes = udpClient.EndReceive(ar, ref remoteEP);
                 if (ConnectionStatus != ConnectionStatus.Connected)
                     UpdateConnectionStatus(ConnectionStatus.Connected);
