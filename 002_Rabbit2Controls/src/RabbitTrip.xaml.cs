@@ -289,11 +289,11 @@ namespace Rabbit2.Controls
 
         private void UpdateSpeed()
         {
-            // Speed appears to be km/h: multiplying by 1000/60 gives metres per minute, e.g. 60
-            // becomes 1000.0. The needle still uses the unconverted value.
+            // Speed is in km/h: SPEED_MTS_MIN turns it into metres per minute, e.g. 60 becomes
+            // 1000.0. The needle still uses km/h.
             if (AppSettings.Units == "mts/min")
             {
-                strSpeed = (_OdoTrip.Speed * 16.666666666667m).ToString("f1");
+                strSpeed = (_OdoTrip.Speed * AppSettings.SPEED_MTS_MIN).ToString("f1");
             }
             else
             {
@@ -314,7 +314,7 @@ namespace Rabbit2.Controls
         {
             if (AppSettings.Units == "mts/min")
             {
-                strAverage = (_OdoTrip.Average * 16.666666666667m).ToString("f1");
+                strAverage = (_OdoTrip.Average * AppSettings.SPEED_MTS_MIN).ToString("f1");
             }
             else
             {

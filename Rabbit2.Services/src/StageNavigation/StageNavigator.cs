@@ -165,7 +165,7 @@ namespace Rabbit2.Services.StageNavigation
                             // Ideal absolute time at this km is stage start plus sub-stage TimeIni
                             // plus distance over speed. For example, 1.5 km into a 60 km/h
                             // sub-stage adds 1.5/60 h, which is 90 s.
-                            tTrecho = Convert.ToInt64(((km - (decimal)SubStageActual.KmIni) / (decimal)SubStageActual.Speed) * (3600 * TimeSpan.TicksPerSecond)) + SubStageActual.TimeIni.Ticks + Stage.StartTime.Ticks;
+                            tTrecho = Convert.ToInt64(((km - (decimal)SubStageActual.KmIni) / (decimal)SubStageActual.Speed) * TimeSpan.TicksPerHour) + SubStageActual.TimeIni.Ticks + Stage.StartTime.Ticks;
                         }
                         else
                         {
@@ -335,7 +335,7 @@ namespace Rabbit2.Services.StageNavigation
                     {
                         // km/h is multiplied by 1000/60 to give metres per minute. For example, 60
                         // km/h becomes 1000 m/min.
-                        spdDisplay *= 16.666666666667m;
+                        spdDisplay *= AppSettings.SPEED_MTS_MIN;
                     }
 
                     if (SubStageActual.Type == SubStageType.Speed)
@@ -368,7 +368,7 @@ namespace Rabbit2.Services.StageNavigation
                             decimal spdDisplay2 = (decimal)objSSu.Speed;
                             if (AppSettings.Units == "mts/min")
                             {
-                                spdDisplay2 *= 16.666666666667m;
+                                spdDisplay2 *= AppSettings.SPEED_MTS_MIN;
                             }
 
                             csstype += ">";
@@ -734,7 +734,7 @@ namespace Rabbit2.Services.StageNavigation
                 {
                     if (AppSettings.Units == "mts/min")
                     {
-                        spd = (subStage.Speed.Value * 16.666666666667m).ToString("f0");
+                        spd = (subStage.Speed.Value * AppSettings.SPEED_MTS_MIN).ToString("f0");
                     }
                     else
                     {
