@@ -393,9 +393,9 @@ namespace Rabbit2.Services
         //Rabbit 2 - Others screen moved from ARS
         public static WheelsMonitorModes WheelsMonitorMode
         {
-            // Stored as an int with default 2. The cast does not check the range, so any stored
-            // int comes back as a WheelsMonitorModes value.
-            get { return (WheelsMonitorModes)Preferences.Get("WheelsMonitorMode", 2); }
+            // Stored as an int with default OnlyAlert. The cast does not check the range, so any
+            // stored int comes back as a WheelsMonitorModes value.
+            get { return (WheelsMonitorModes)Preferences.Get("WheelsMonitorMode", (int)WheelsMonitorModes.OnlyAlert); }
             set { Preferences.Set("WheelsMonitorMode", (int)value); }
         }
 

@@ -274,15 +274,13 @@ namespace Rabbit2.Services
 
         private void RegularityData_OnPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            var odoTrip = StageNavigationService.Instance.OdoTrip;
             var regData = StageNavigationService.Instance.RegularityData;
 
             if (e.PropertyName == nameof(regData.Chronometer))
             {
-                // Uses format item {0} with the integer 0, so this writes '0', the
-                // ClockChronometer prefix. TimeSpan formatting drops the sign, hence the explicit
-                // "-" for a negative chronometer.
-                var data = $"{0}{DateTimeService.Now.ToString("HH:mm:ss", _enUS)};{(regData.Chronometer < TimeSpan.Zero ? "-" : "")}{regData.Chronometer.ToString(@"hh\:mm\:ss", _enUS)}|";
+                // TimeSpan formatting drops the sign, hence the explicit "-" for a negative
+                // chronometer.
+                var data = $"{(char)MessageTypes.ClockChronometer}{DateTimeService.Now.ToString("HH:mm:ss", _enUS)};{(regData.Chronometer < TimeSpan.Zero ? "-" : "")}{regData.Chronometer.ToString(@"hh\:mm\:ss", _enUS)}|";
                 PrepareMessageToSend(MessageTypes.ClockChronometer, data);
 
             }
@@ -290,11 +288,11 @@ namespace Rabbit2.Services
             {
                 // One decimal normally, two when within 2 seconds of the ideal, e.g. 1.234 gives
                 // "1.23" and 5.67 gives "5.7".
-                var strTimeToStart = regData.TimeToIdeal.ToString("f1", _enUS);
+                var timeToIdealText = regData.TimeToIdeal.ToString("f1", _enUS);
                 if (Math.Abs(regData.TimeToIdeal) < 2)
-                    strTimeToStart = regData.TimeToIdeal.ToString("f2", _enUS);
+                    timeToIdealText = regData.TimeToIdeal.ToString("f2", _enUS);
 
-                var data = $"{(char)MessageTypes.TimeToIdeal}{strTimeToStart}|";
+                var data = $"{(char)MessageTypes.TimeToIdeal}{timeToIdealText}|";
                 PrepareMessageToSend(MessageTypes.TimeToIdeal, data);
             }
             else if (e.PropertyName == nameof(regData.SubStageText))
@@ -387,8 +385,8 @@ namespace Rabbit2.Services
 
         private void UpdateTablaTime(RegularityData reg)
         {
-            var data2 = $"{(char)MessageTypes.Tablas}{reg.TablaTime}|";
-            PrepareMessageToSend(MessageTypes.Tablas, data2);
+            var data = $"{(char)MessageTypes.Tablas}{reg.TablaTime}|";
+            PrepareMessageToSend(MessageTypes.Tablas, data);
         }
 
         private void DoubleTrip1_OnPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)

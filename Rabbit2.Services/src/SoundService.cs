@@ -250,7 +250,7 @@ namespace Rabbit2.Services
                         // call.
                         Task.Run(() => {
                             Task.Delay(1000).Wait();
-                            Speak($"{0}");
+                            Speak("0");
                         });
                     }
                 }
