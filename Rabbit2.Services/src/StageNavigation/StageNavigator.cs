@@ -177,9 +177,9 @@ namespace Rabbit2.Services.StageNavigation
                         // Values under 2 s are shown to hundredths and larger ones to tenths. For
                         // example, 1.234 becomes 1.23 and 12.345 becomes 12.3.
                         if (Math.Abs(tempo_atrasado) < 2)
-                            td = Convert.ToDecimal(Math.Round(tempo_atrasado, 2));
+                            td = Math.Round(tempo_atrasado, 2);
                         else
-                            td = Convert.ToDecimal(Math.Round(tempo_atrasado, 1));
+                            td = Math.Round(tempo_atrasado, 1);
                     }
                 }
             }
@@ -319,14 +319,14 @@ namespace Rabbit2.Services.StageNavigation
         /// <returns>e.g.: HS: 50</returns>
         public string GetSubStageActualText()
         {
-            string csstype = "---"; // SubStage Velocity string
+            string subStageText = "---"; // SubStage Velocity string
 
             if (SubStageActual?.Speed != null)
             {
                 if (InFin)
                 {
                     // "FIN"
-                    csstype = "FIN"; // SubStage Velocity string
+                    subStageText = "FIN"; // SubStage Velocity string
                 }
                 else
                 {
@@ -340,63 +340,63 @@ namespace Rabbit2.Services.StageNavigation
 
                     if (SubStageActual.Type == SubStageType.Speed)
                     {
-                        csstype = Enums.SpeedSymbol;
-                        csstype += spdDisplay.ToString("0.##");
+                        subStageText = Enums.SpeedSymbol;
+                        subStageText += spdDisplay.ToString("0.##");
                     }
                     else if (SubStageActual.Type == SubStageType.Link)
                     {
-                        csstype = Enums.LinkSymbol;
-                        csstype += spdDisplay.ToString("f0");
+                        subStageText = Enums.LinkSymbol;
+                        subStageText += spdDisplay.ToString("f0");
                     }
                     else if (SubStageActual.Type == SubStageType.Neutral)
                     {
-                        csstype = "NN";
+                        subStageText = "NN";
                     }
                     else if (SubStageActual.Type == SubStageType.TablaKm)
                     {
-                        csstype = Enums.TableKmSymbol;
-                        csstype += spdDisplay.ToString("f0");
+                        subStageText = Enums.TableKmSymbol;
+                        subStageText += spdDisplay.ToString("f0");
                     }
 
                     // NEXT
-                    var objSSu = SubStageActual.Next;
+                    var nextSubStage = SubStageActual.Next;
                     // The next sub-stage is appended after ">" only when its speed is known.
-                    if (objSSu != null)
+                    if (nextSubStage != null)
                     {
-                        if (objSSu.Speed != null)
+                        if (nextSubStage.Speed != null)
                         {
-                            decimal spdDisplay2 = (decimal)objSSu.Speed;
+                            decimal nextSpdDisplay = (decimal)nextSubStage.Speed;
                             if (AppSettings.Units == "mts/min")
                             {
-                                spdDisplay2 *= AppSettings.SPEED_MTS_MIN;
+                                nextSpdDisplay *= AppSettings.SPEED_MTS_MIN;
                             }
 
-                            csstype += ">";
-                            if (objSSu.Type == SubStageType.Speed)
+                            subStageText += ">";
+                            if (nextSubStage.Type == SubStageType.Speed)
                             {
-                                csstype += Enums.SpeedSymbol;
-                                csstype += spdDisplay2.ToString("0");
+                                subStageText += Enums.SpeedSymbol;
+                                subStageText += nextSpdDisplay.ToString("0");
                             }
-                            else if (objSSu.Type == SubStageType.Link)
+                            else if (nextSubStage.Type == SubStageType.Link)
                             {
-                                csstype += Enums.LinkSymbol;
-                                csstype += spdDisplay2.ToString("f0");
+                                subStageText += Enums.LinkSymbol;
+                                subStageText += nextSpdDisplay.ToString("f0");
                             }
-                            else if (objSSu.Type == SubStageType.Neutral)
+                            else if (nextSubStage.Type == SubStageType.Neutral)
                             {
-                                csstype += "NN";
+                                subStageText += "NN";
                             }
-                            else if (objSSu.Type == SubStageType.TablaKm)
+                            else if (nextSubStage.Type == SubStageType.TablaKm)
                             {
-                                csstype += Enums.TableKmSymbol;
-                                csstype += spdDisplay2.ToString("f0");
+                                subStageText += Enums.TableKmSymbol;
+                                subStageText += nextSpdDisplay.ToString("f0");
                             }
                         }
                     }
                 }
             }
 
-            return csstype;
+            return subStageText;
         }
 
         /// <summary>
@@ -492,7 +492,7 @@ namespace Rabbit2.Services.StageNavigation
                     {
                         sub = new SubStageEditorModel
                         {
-                            KmIni = (decimal)0,
+                            KmIni = 0,
                             KmFin = kmActual,
                             TimeIni = TimeSpan.Zero,
                             TimeFin = now,
@@ -516,10 +516,10 @@ namespace Rabbit2.Services.StageNavigation
                     {
                         sub.Type = SubStageType.Speed;
                         sub.KmPartial = (decimal)(sub.KmFin - sub.KmIni);
-                        var subValid = sub.TimeFin - sub.TimeIni;
+                        var elapsed = sub.TimeFin - sub.TimeIni;
                         // Average speed in km/h is distance over elapsed hours. For example, 2 km
                         // in 2 minutes gives 60 km/h.
-                        sub.Speed = (decimal)((sub.KmPartial) / (decimal)subValid.TotalHours);
+                        sub.Speed = sub.KmPartial / (decimal)elapsed.TotalHours;
                         sub.Number = stageSaving.SubStages.Count + 1;
                         stageSaving.SubStages.Add(sub);
                         Race.SaveRace();
@@ -607,8 +607,6 @@ namespace Rabbit2.Services.StageNavigation
                 ErrorLogger.TrackError(ex2);
             }
 
-            // Need to recreate lines to show screen turnoff
-            tablaLines = null;
             // This list is the one CalcTablaTimes reads later, so it is replaced on every call
             // even after an error.
             tablaLines = lines;
@@ -629,7 +627,7 @@ namespace Rabbit2.Services.StageNavigation
             {
                 decimal kmActual = odoTrip.Km;
                 decimal kmHVelocity = odoTrip.Speed;
-                TimeSpan timeToIdeal = StageNavigationService.Instance.RegularityData.Chronometer;
+                TimeSpan chronometer = StageNavigationService.Instance.RegularityData.Chronometer;
                 for (int i = 0; i < tablaLines.Count; i++)
                 {
                     var line = tablaLines[i];
@@ -643,7 +641,7 @@ namespace Rabbit2.Services.StageNavigation
                             {
                                 // Time to reach a line is distance over speed. For example, 0.5 km
                                 // at 60 km/h gives 30 s, plus the chronometer.
-                                line.Time = TimeSpan.FromHours(Convert.ToDouble(kmDelta / kmHVelocity)) + timeToIdeal;
+                                line.Time = TimeSpan.FromHours(Convert.ToDouble(kmDelta / kmHVelocity)) + chronometer;
                             }
                             catch
                             {
@@ -665,7 +663,7 @@ namespace Rabbit2.Services.StageNavigation
                 // chronometer starts it shows the time-to-ideal text instead of a line time.
                 if (!AppSettings.IsConnectedAsPilot)
                 {
-                    if (timeToIdeal < TimeSpan.Zero)
+                    if (chronometer < TimeSpan.Zero)
                     {
                         StageNavigationService.Instance.RegularityData.TablaTime = StageNavigationService.Instance.RegularityData.TimeToIdealText;
                     }
@@ -696,18 +694,18 @@ namespace Rabbit2.Services.StageNavigation
                     {
                         // As pilot the odometer average is used as the reference speed. Otherwise
                         // the sub-stage's set speed is used.
-                        int radarSpd2 = (int)Math.Floor(odoTrip.Average * (1 + (decimal)AppSettings.PercentageRadar / 100));
-                        if (radarSpd2 < radarSpd)
-                            radarSpd = radarSpd2;
+                        int referenceRadarSpd = (int)Math.Floor(odoTrip.Average * (1 + (decimal)AppSettings.PercentageRadar / 100));
+                        if (referenceRadarSpd < radarSpd)
+                            radarSpd = referenceRadarSpd;
                     }
                 }
                 else if (SubStageActual != null)
                 {
                     if (SubStageActual.Speed != null)
                     {
-                        int radarSpd2 = (int)Math.Floor((decimal)SubStageActual.Speed * (1 + (decimal)AppSettings.PercentageRadar / 100));
-                        if (radarSpd2 < radarSpd)
-                            radarSpd = radarSpd2;
+                        int referenceRadarSpd = (int)Math.Floor((decimal)SubStageActual.Speed * (1 + (decimal)AppSettings.PercentageRadar / 100));
+                        if (referenceRadarSpd < radarSpd)
+                            radarSpd = referenceRadarSpd;
                     }
                 }
             }
