@@ -432,7 +432,6 @@ namespace Rabbit2.Services
             for(int i=0; i<pulsesWhenStartCalibration.Length;i++)
             {
                 decimal deltaPulses = OdometersList[i].PulsesTotal - pulsesWhenStartCalibration[i];
-                decimal newKm       = km;
                 decimal newKmDiff   = km - OdometersList[i].Km;
                 if (deltaPulses > decimal.Zero)
                 {
@@ -445,7 +444,7 @@ namespace Rabbit2.Services
                         OdometersList[i].IsCalibrating = true;
                         OdometersList[i].R = newR; 
                         OdometersList[i].Km = km; 
-                        OdometersList[i].TriggerDataUpdated(newKm, newKmDiff);
+                        OdometersList[i].TriggerDataUpdated(km, newKmDiff);
                         OdometersList[i].IsCalibrating = false;
                         // The selected odometer is normally this same list entry, already updated
                         // above; only a different object with the same id is updated here, so the
@@ -455,7 +454,7 @@ namespace Rabbit2.Services
                             this.SelectedOdometer.IsCalibrating = true;
                             this.SelectedOdometer.R = newR;
                             this.SelectedOdometer.Km = km;
-                            this.SelectedOdometer.TriggerDataUpdated(newKm, newKmDiff);
+                            this.SelectedOdometer.TriggerDataUpdated(km, newKmDiff);
                             this.SelectedOdometer.IsCalibrating = false;
                         }
                     }
@@ -464,7 +463,7 @@ namespace Rabbit2.Services
                 {
                     OdometersList[i].IsCalibrating = true;
                     OdometersList[i].Km = km; 
-                    OdometersList[i].TriggerDataUpdated(newKm, newKmDiff);
+                    OdometersList[i].TriggerDataUpdated(km, newKmDiff);
                     OdometersList[i].IsCalibrating = false;
                 }
             }

@@ -152,15 +152,15 @@ namespace Rabbit2.Services
                 // The further beyond the limit, the shorter the gap between beeps. With a limit of
                 // 2 s: 2.5 s off beeps every 1.5 s, 4 s every 0.5 s, 6 s every 0.1 s. Beyond limit
                 // + 4.9 the gap goes back to 3 s. Below the limit there is no beep.
-                if (absSecAdvOrDelayed >= limTime && absSecAdvOrDelayed <= limTime + (decimal)0.65)
+                if (absSecAdvOrDelayed >= limTime && absSecAdvOrDelayed <= limTime + 0.65m)
                     twoBeeps = new TimeSpan(0, 0, 0, 1, 500);
-                else if (absSecAdvOrDelayed > limTime + (decimal)0.65 && absSecAdvOrDelayed <= limTime + (decimal)1.4)
+                else if (absSecAdvOrDelayed > limTime + 0.65m && absSecAdvOrDelayed <= limTime + 1.4m)
                     twoBeeps = new TimeSpan(0, 0, 0, 1, 000);
-                else if (absSecAdvOrDelayed > limTime + (decimal)1.4 && absSecAdvOrDelayed <= limTime + (decimal)2.9)
+                else if (absSecAdvOrDelayed > limTime + 1.4m && absSecAdvOrDelayed <= limTime + 2.9m)
                     twoBeeps = new TimeSpan(0, 0, 0, 0, 500);
-                else if (absSecAdvOrDelayed > limTime + (decimal)2.9 && absSecAdvOrDelayed <= limTime + (decimal)4.9)
+                else if (absSecAdvOrDelayed > limTime + 2.9m && absSecAdvOrDelayed <= limTime + 4.9m)
                     twoBeeps = new TimeSpan(0, 0, 0, 0, 100);
-                else if (absSecAdvOrDelayed > limTime + (decimal)4.9)
+                else if (absSecAdvOrDelayed > limTime + 4.9m)
                     twoBeeps = new TimeSpan(0, 0, 0, 3, 000);
 
                 var durationFast = goToThatEnd ? GoFastDuration : GoSlowDuration;
@@ -186,9 +186,7 @@ namespace Rabbit2.Services
             if (AppSettings.SilenceMode)
                 return;
 
-            var rke = AppSettings.ReversedKm;
-            var pke = AppSettings.PausedKm;
-            if (rke || pke)
+            if (AppSettings.ReversedKm || AppSettings.PausedKm)
             {
                 //Acumulativo
                 TimeSpan twoBeeps = new TimeSpan(0, 0, 0, 3, 000);

@@ -45,10 +45,10 @@ namespace Rabbit2.Services.Odometers
         /// </summary>
         protected Queue<string> msgQueue = new Queue<string>(); 
 
-        public RabbitPilotClient(Odometer bleOdometer)
+        public RabbitPilotClient(Odometer pilotOdometer)
         {
             ConnectionStatus = ConnectionStatus.NotConnected;
-            PilotOdometer = bleOdometer;
+            PilotOdometer = pilotOdometer;
 
             // Pilot km arrive already computed by the driver's device, so the local factor is held
             // at 1.
@@ -98,9 +98,9 @@ namespace Rabbit2.Services.Odometers
                         b => b != null && !b.Contains("RabbitBox"));
                     list.AddRange(bonded);
                 }
-                catch (Exception a)
+                catch (Exception ex)
                 {
-                    ErrorLogger.TrackError(a);
+                    ErrorLogger.TrackError(ex);
                 }
             }
 
@@ -470,7 +470,7 @@ namespace Rabbit2.Services.Odometers
                 // Count is read without the lock; the Dequeue below is guarded.
                 if (msgQueue.Count > 0)
                 {
-                    object msgPart = null;
+                    string msgPart = null;
                     lock (msgQueue)
                     {
                         try
@@ -485,9 +485,8 @@ namespace Rabbit2.Services.Odometers
 
                     if (msgPart != null)
                     {
-                        string msgPartStr = (string)msgPart;
                         // Line breaks are dropped so they can never split or prefix a message.
-                        msg += msgPartStr.Replace("\n", "").Replace("\r", "");
+                        msg += msgPart.Replace("\n", "").Replace("\r", "");
 
                         var separatorIndex = msg.IndexOf('|');
 
@@ -525,9 +524,8 @@ namespace Rabbit2.Services.Odometers
         /// The first character is the message type and the rest is the payload, which may be
         /// empty (e.g. "7" clears the reference). An unknown type is ignored.
         /// </summary>
-        private void TreatPilotServerMessage(string data)
+        private void TreatPilotServerMessage(string msg)
         {
-            string msg = data;
             if (msg.Length < 1) return;
             RabbitPilotServer.MessageTypes msgType = (RabbitPilotServer.MessageTypes)msg[0];
             string msgContent = msg.Substring(1);
@@ -603,8 +601,7 @@ namespace Rabbit2.Services.Odometers
                 var speed = Convert.ToDecimal(values[1], _enUS);
 
                 // The event gets the absolute km and the change since the last message. Example:
-                // going from 10.20 to 10.25 gives added 10.25 and diff 0.05.
-                var added = km;
+                // going from 10.20 to 10.25 gives km 10.25 and diff 0.05.
                 var diff = km - PilotOdometer.Km;
 
                 PilotOdometer.Km = km;
@@ -612,7 +609,7 @@ namespace Rabbit2.Services.Odometers
 
                 PilotOdometer.LastPulseUpdate = DateTime.Now;
 
-                PilotOdometer.TriggerDataUpdated(added, diff);
+                PilotOdometer.TriggerDataUpdated(km, diff);
             }
         }
 
@@ -654,7 +651,7 @@ namespace Rabbit2.Services.Odometers
 
                     try
                     {
-                        decimal average = default(decimal);
+                        decimal average = 0;
 
                         // Takes the first number in the text as the average speed. Example: "Avg
                         // 45,5 km/h" becomes "45.5" after the comma is swapped, so 45.5. With no
