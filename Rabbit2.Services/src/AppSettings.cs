@@ -42,8 +42,7 @@ namespace Rabbit2.Services
         public static bool AutoScrollEnabled = true;
 
         public static decimal TablasKmInterval = 0.100m; // Interval to show next tablas
-        public static
-         double ListRoadBookRowHeight;
+        public static double ListRoadBookRowHeight;
 
         public static int ScreenWidth;
         public static int ScreenHeight;
@@ -217,22 +216,19 @@ namespace Rabbit2.Services
         public static Boolean ShowCompassInsteadOfSubStage { get; set; }
         public static Boolean ShowCronoInsteadOfTimeToIdeal { get; set; }
 
-        public static
-         Decimal TimeDelayedOrAdvancedLimit
+        public static Decimal TimeDelayedOrAdvancedLimit
         {
             get { return Convert.ToDecimal(Preferences.Get("TimeDelayedOrAdvancedLimit", "0.5"), CultureInfo.InvariantCulture); }
             set { Preferences.Set("TimeDelayedOrAdvancedLimit", value.ToString(CultureInfo.InvariantCulture)); }
         }
 
-        public static
-         Boolean ShowCentsOfSecondsInIdealTime
+        public static Boolean ShowCentsOfSecondsInIdealTime
         {
             get { return Preferences.Get("ShowCentsOfSecondsInIdealTime", false); }
             set { Preferences.Set("ShowCentsOfSecondsInIdealTime", value); }
         }
 
-        public static
-         Int32 MaxGaugeSpeed
+        public static Int32 MaxGaugeSpeed
         {
             get { return Preferences.Get("MaxGaugeSpeed", 80); }
             set { Preferences.Set("MaxGaugeSpeed", value); }
@@ -559,8 +555,7 @@ namespace Rabbit2.Services
                     {
                         if (addr.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
                         {
-                            var _ip = addr.Address;
-                            ips.Add(_ip.ToString());
+                            ips.Add(addr.Address.ToString());
                         }
                     }
                 }

@@ -32,10 +32,7 @@ namespace Rabbit2.Services
 
         public GpsService()
         {
-            if (Instance != null)
-            {
-            }
-            else
+            if (Instance == null)
             {
                 Instance = this;
                 

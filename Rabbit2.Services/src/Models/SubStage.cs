@@ -92,7 +92,7 @@ namespace Rabbit2.Services.Models
                 // from the decimal path.
                 if (CultureInfo.CurrentCulture.Name.ToUpper().Contains("-BR"))
                 {
-                    var hour = (float)(float)KmRes / (float)Speed;
+                    var hour = (float)KmRes / (float)Speed;
                     // Going through a DateTime drops whole days, so durations of 24 h or more
                     // wrap.
                     Duration = new DateTime().AddHours(hour).TimeOfDay;

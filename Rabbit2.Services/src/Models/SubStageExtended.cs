@@ -137,9 +137,9 @@ namespace Rabbit2.Services.Models
             if (Speed == 0)
                 return TimeSpan.Zero;
 
-            var a = subKm / Speed;
+            var hours = subKm / Speed;
             // TimeOfDay wraps at 24 h, so long offsets lose whole days.
-            var date = new DateTime(1900, 1, 1).AddHours(Convert.ToDouble(a));
+            var date = new DateTime(1900, 1, 1).AddHours(Convert.ToDouble(hours));
             return TimeIni + date.TimeOfDay;
         }
     }

@@ -46,9 +46,9 @@ namespace Rabbit2.Services.Odometers
                     var box = sender as OdometerPulseBase;
                     if (box != null && mode != WheelsMonitorModes.OnlyAlert)
                     {
-                        bool s1Counted = (mode == WheelsMonitorModes.FastWheel) == (metresS1 > metresS2);
-                        Odometer corrected = s1Counted ? box.S2Odometer : box.S1Odometer;
-                        decimal kmDiff = (s1Counted ? metresS1 - metresS2 : metresS2 - metresS1) / 1000;
+                        bool s1Trusted = (mode == WheelsMonitorModes.FastWheel) == (metresS1 > metresS2);
+                        Odometer corrected = s1Trusted ? box.S2Odometer : box.S1Odometer;
+                        decimal kmDiff = (s1Trusted ? metresS1 - metresS2 : metresS2 - metresS1) / 1000;
                         lock (corrected)
                         {
                             corrected.Km += kmDiff;
