@@ -37,9 +37,9 @@ namespace Rabbit2.Services
                 // The stored time adjustment is applied once, before any service reads the clock.
                 DateTimeService.AddMilliseconds(AppSettings.TimeAdjust);
                 Status = "Starting Sound Service...";
-                // Sound Service and Rabbit Pilot Server failures are logged and startup continues;
-                // every other service failure is rethrown and aborts startup, leaving Started
-                // false.
+                // Sound Service and Rabbit Pilot Server failures are logged and startup continues,
+                // as it does when the Rabbit Box port is in use; every other service failure is
+                // rethrown and aborts startup, leaving Started false.
                 try
                 {
                     new SoundService();

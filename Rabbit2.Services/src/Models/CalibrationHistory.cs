@@ -25,8 +25,8 @@ namespace Rabbit2.Services.Models
             // TypeNameHandling.Auto has to match in SaveData and LoadData, or the type names
             // written to the file would not be read back.
             var settings = new JsonSerializerSettings() { TypeNameHandling = TypeNameHandling.Auto };
-            string contentFix = JsonConvert.SerializeObject(this, settings);
-            var encrypted = EncDecService.Instance.Encrypt(contentFix);
+            string json = JsonConvert.SerializeObject(this, settings);
+            var encrypted = EncDecService.Instance.Encrypt(json);
             CrossSystemIO.Instance.FileWriteAllText(file, encrypted);
         }
 
@@ -37,24 +37,24 @@ namespace Rabbit2.Services.Models
         internal static CalibrationHistory LoadData()
         {
             var file = CrossSystemIO.Instance.PathCombineWithRootDir(filename);
-            CalibrationHistory fregData = new CalibrationHistory();
+            CalibrationHistory history = new CalibrationHistory();
             if (CrossSystemIO.Instance.FileExists(file))
             {
-                string contentFix = CrossSystemIO.Instance.FileReadAllText(file);
+                string encrypted = CrossSystemIO.Instance.FileReadAllText(file);
                 try
                 {
-                    var decrypted = EncDecService.Instance.Decrypt(contentFix);
+                    var decrypted = EncDecService.Instance.Decrypt(encrypted);
                     var settings = new JsonSerializerSettings() { TypeNameHandling = TypeNameHandling.Auto };
                     var loaded = JsonConvert.DeserializeObject<CalibrationHistory>(decrypted, settings);
                     if (loaded != null)
-                        fregData = loaded;
+                        history = loaded;
                 }
                 catch
                 {
 
                 }
             }
-            return fregData;
+            return history;
         }
 
         public static CalibrationLog GetActualRs(string prefix)

@@ -122,7 +122,6 @@ namespace Rabbit2.Services.Models
                 newRow.TimeIni = SubStages[index - 1].TimeFin;
             }
 
-            // The row is in SubStages when this returns, so the next index, number and save see it.
             try
             {
                 SubStages.Insert(index, newRow);
