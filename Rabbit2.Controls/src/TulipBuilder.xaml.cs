@@ -1,5 +1,4 @@
 using System;
-using System.CodeDom.Compiler;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows.Input;
@@ -52,17 +51,6 @@ namespace Rabbit2.Controls
 			ShowHideButtons("imgBt-a", !ReadOnly);
 			ShowHideButtons("imgBt-b", false);
 		}
-
-#if false // XamlG generates these fields from TulipBuilder.xaml
-		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-		private RelativeLayout mainLayout;
-
-		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-		private RelativeLayout tulipLayout;
-
-		[GeneratedCode("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-		private StackLayout btnReset;
-#endif
 
 		public ICommand ImageButton_Tapped { get; private set; }
 
