@@ -375,7 +375,7 @@ namespace Rabbit2.Controls {
                 lblTimeToIdeal.TextColor = Color.White;
                 lblTimeToIdealTitle.TextColor = lblTimeToIdeal.TextColor;
             } else {
-                if (_RegularityData.TimeToIdeal < new decimal(-2)) {
+                if (_RegularityData.TimeToIdeal < -2m) {
                     lblSlowDown.FontAttributes = FontAttributes.Bold;
                     lblSlowDown.IsVisible = true;
                     lblGoFast.IsVisible = false;
@@ -387,7 +387,7 @@ namespace Rabbit2.Controls {
                     lblGoFast.IsVisible = false;
                     lblTimeToIdeal.TextColor = Color.Red;
                     lblTimeToIdealTitle.TextColor = lblTimeToIdeal.TextColor;
-                } else if (_RegularityData.TimeToIdeal > new decimal(2)) {
+                } else if (_RegularityData.TimeToIdeal > 2m) {
                     lblSlowDown.IsVisible = false;
                     lblGoFast.FontAttributes = FontAttributes.Bold;
                     lblGoFast.IsVisible = true;
@@ -419,19 +419,19 @@ namespace Rabbit2.Controls {
             if (AppSettings.ShowRegressiveReference) {
                 value = regData.KmRegressiveReference;
             }
-            if ((value <= new decimal(0.08)) && lastRegressiveExtras != 1) {
+            if ((value <= 0.08m) && lastRegressiveExtras != 1) {
                 lastRegressiveExtras = 1;
                 lblRegressive.TextColor = Color.Red;
                 lblRegressiveTitle.TextColor = lblRegressive.TextColor;
-            } else if ((value > new decimal(0.08)) && (value <= new decimal(0.2)) && lastRegressiveExtras != 2) {
+            } else if ((value > 0.08m) && (value <= 0.2m) && lastRegressiveExtras != 2) {
                 lastRegressiveExtras = 2;
                 lblRegressive.TextColor = Color.Yellow;
                 lblRegressiveTitle.TextColor = lblRegressive.TextColor;
-            } else if ((value > new decimal(0.2)) && (value <= new decimal(0.3)) && lastRegressiveExtras != 3) {
+            } else if ((value > 0.2m) && (value <= 0.3m) && lastRegressiveExtras != 3) {
                 lastRegressiveExtras = 3;
                 lblRegressive.TextColor = Color.LightGreen;
                 lblRegressiveTitle.TextColor = lblRegressive.TextColor;
-            } else if (value > new decimal(0.3) && lastRegressiveExtras != 4) {
+            } else if (value > 0.3m && lastRegressiveExtras != 4) {
                 // more than 300m 
                 lastRegressiveExtras = 4;
                 lblRegressive.TextColor = Color.White;
@@ -446,19 +446,19 @@ namespace Rabbit2.Controls {
         private void BindSubStageExtras() {
             RegularityData regData = StageNavigationService.Instance.RegularityData;
             decimal val = regData.KmRegressiveSubStage;
-            if ((val <= new decimal(0.08)) && lastSubstageExtras != 1) {
+            if ((val <= 0.08m) && lastSubstageExtras != 1) {
                 lastSubstageExtras = 1;
                 lblSubStage.TextColor = Color.Red;
                 lblSubStageTitle.TextColor = lblSubStage.TextColor;
-            } else if ((val > new decimal(0.08)) && (val <= new decimal(0.2)) && lastSubstageExtras != 2) {
+            } else if ((val > 0.08m) && (val <= 0.2m) && lastSubstageExtras != 2) {
                 lastSubstageExtras = 2;
                 lblSubStage.TextColor = Color.Yellow;
                 lblSubStageTitle.TextColor = lblSubStage.TextColor;
-            } else if ((val > new decimal(0.2)) && (val <= new decimal(0.3)) && lastSubstageExtras != 3) {
+            } else if ((val > 0.2m) && (val <= 0.3m) && lastSubstageExtras != 3) {
                 lastSubstageExtras = 3;
                 lblSubStage.TextColor = Color.LightGreen;
                 lblSubStageTitle.TextColor = lblSubStage.TextColor;
-            } else if (val > new decimal(0.3) && lastSubstageExtras != 4) {
+            } else if (val > 0.3m && lastSubstageExtras != 4) {
                 // more than 300m 
                 lastSubstageExtras = 4;
                 lblSubStage.TextColor = Color.White;

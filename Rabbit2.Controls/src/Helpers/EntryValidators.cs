@@ -82,10 +82,10 @@ namespace Rabbit2.Controls.Helpers
 
             if (text.Length >= 4 && !text.EndsWith(":") && !text.EndsWith(".") && !text.EndsWith(","))
             {
-                if (!TimeSpan.TryParse(text, out TimeSpan datum00))
+                if (!TimeSpan.TryParse(text, out _))
                 {
                     // Also tries the text as minutes and seconds by putting zero hours in front.
-                    if (!TimeSpan.TryParse("00:" + text, out TimeSpan datum01))
+                    if (!TimeSpan.TryParse("00:" + text, out _))
                     {
                         entry.Text = ""; return;
                     }

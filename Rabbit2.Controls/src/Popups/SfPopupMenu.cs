@@ -2,7 +2,6 @@ using Microsoft.AppCenter.Analytics;
 using Syncfusion.XForms.PopupLayout;
 using Xamarin.Forms;
 using SoundService = Rabbit2.Services.SoundService;
-using Resources = Rabbit2.Resources.Texts;
 using Microsoft.AppCenter.Crashes;
 
 

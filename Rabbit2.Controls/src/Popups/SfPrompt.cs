@@ -3,7 +3,6 @@ using Syncfusion.XForms.PopupLayout;
 using System;
 using Xamarin.Forms;
 using SoundService = Rabbit2.Services.SoundService;
-using Resources = Rabbit2.Resources.Texts;
 
 
 namespace Rabbit2.Controls.Popups

@@ -4,7 +4,6 @@ using Rabbit2.Services;
 using Syncfusion.XForms.PopupLayout;
 using System;
 using Xamarin.Forms;
-using Resources = Rabbit2.Resources.Texts;
 
 namespace Rabbit2.Controls.Popups
 {

@@ -6,7 +6,6 @@ using Syncfusion.XForms.PopupLayout;
 using System;
 using System.Runtime.CompilerServices;
 using Xamarin.Forms;
-using Resources = Rabbit2.Resources.Texts;
 
 
 namespace Rabbit2.Controls.Popups
