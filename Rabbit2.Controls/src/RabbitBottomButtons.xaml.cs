@@ -2,7 +2,6 @@ using System;
 using Rabbit2.Resources;
 using Rabbit2.Services;
 using Rabbit2.Services.Helpers;
-// using Rabbit2.Services.LocationInputOutput; (no such namespace; nothing here used it)
 using Rabbit2.Services.Models;
 using Rabbit2.Services.StageNavigation;
 using Xamarin.Essentials;

@@ -36,8 +36,8 @@ namespace Rabbit2.Controls
 
         public void SetBarSize(decimal timeToIdeal)
         {
-            double leftWidth = 0.0;
-            double rightWidth = 0.0;
+            double redFraction = 0.0;
+            double greenFraction = 0.0;
 
             if (timeToIdeal < 0) // Negative
             {
@@ -45,33 +45,33 @@ namespace Rabbit2.Controls
                 {
                     // Deviation maps linearly onto a fraction of half the width: -0.5 gives 0.25,
                     // so on a 400-wide grid the red bar is 50 wide.
-                    leftWidth = (double)(timeToIdeal / 2m) * -1.0;
-                    rightWidth = 0.0;
+                    redFraction = (double)(timeToIdeal / 2m) * -1.0;
+                    greenFraction = 0.0;
                 }
                 else
                 {
-                    leftWidth = 1.0;
-                    rightWidth = 0.0;
+                    redFraction = 1.0;
+                    greenFraction = 0.0;
                 }
             }
             else if (timeToIdeal > 0)
             {
                 if (timeToIdeal <= 2m)
                 {
-                    leftWidth = 0.0;
-                    rightWidth = (double)(timeToIdeal / 2m);
+                    redFraction = 0.0;
+                    greenFraction = (double)(timeToIdeal / 2m);
                 }
                 else
                 {
-                    leftWidth = 0.0;
-                    rightWidth = 1.0;
+                    redFraction = 0.0;
+                    greenFraction = 1.0;
                 }
             }
 
             // Zero leaves both bars at width 0, and beyond ±2 a bar is capped at half the grid
             // width.
-            barRed.WidthRequest = layoutBars.Width / 2.0 * leftWidth;
-            barGreen.WidthRequest = layoutBars.Width / 2.0 * rightWidth;
+            barRed.WidthRequest = layoutBars.Width / 2.0 * redFraction;
+            barGreen.WidthRequest = layoutBars.Width / 2.0 * greenFraction;
         }
     }
 }

@@ -191,14 +191,14 @@ namespace Rabbit2.Controls
 
             // BindingContext must be a Stage<SubStageEditorModel>; any other type makes this cast
             // throw.
-            var subStage = (Stage<SubStageEditorModel>)BindingContext;
+            var stage = (Stage<SubStageEditorModel>)BindingContext;
 
             // Milliseconds are shown only when present, as two fractional digits, so whole-second
             // times keep the shorter HH:mm:ss form.
-            txtStartTime.Text = subStage.StartTime.ToString("HH:mm:ss");
+            txtStartTime.Text = stage.StartTime.ToString("HH:mm:ss");
 
-            if (subStage.StartTime.Millisecond != 0)
-                txtStartTime.Text = subStage.StartTime.ToString("HH:mm:ss.ff");
+            if (stage.StartTime.Millisecond != 0)
+                txtStartTime.Text = stage.StartTime.ToString("HH:mm:ss.ff");
         }
     }
 }

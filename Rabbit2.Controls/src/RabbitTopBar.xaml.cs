@@ -154,10 +154,8 @@ namespace Rabbit2.Controls
 
             try
             {
-                // The name reads inverted: this is true when the odometer service exists and
-                // reports itself disconnected, so the alert shows on a lost connection.
-                bool IsConnected = (OdometersService.Instance != null && OdometersService.Instance.IsConnected == false);
-                if (IsConnected)
+                bool isDisconnected = (OdometersService.Instance != null && OdometersService.Instance.IsConnected == false);
+                if (isDisconnected)
                 {
                     if (!layoutAlert.IsVisible)
                     {
@@ -169,7 +167,7 @@ namespace Rabbit2.Controls
                     // each tick until the connection returns.
                     SoundService.Instance?.ConnectionAlertWarning();
                 }
-                else if (IsConnected == false && layoutAlert.IsVisible)
+                else if (isDisconnected == false && layoutAlert.IsVisible)
                 {
                     layoutAlert.IsVisible = false;
                     lblAlert.Text = "OK";

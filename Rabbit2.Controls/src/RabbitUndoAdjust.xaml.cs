@@ -73,7 +73,7 @@ namespace Rabbit2.Controls
             {
                 try
                 {
-                    // The lap cleanup runs at most once per distinct second value; lastSecond is
+                    // The undo-alert cleanup runs at most once per distinct second value; lastSecond is
                     // updated only when StageNavigationService.Instance exists, so the check
                     // repeats until it does.
                     if (this.lastSecond != e.Second)
@@ -106,12 +106,12 @@ namespace Rabbit2.Controls
                 {
                     // AdjustValue is scaled by 1/1000 and negated to reverse the correction, e.g.
                     // an AdjustValue of 250 gives -0.25 added to the lap start.
-                    decimal value = ((decimal)lt.AdjustValue * -1) / 1000.0m;
+                    decimal undoKm = ((decimal)lt.AdjustValue * -1) / 1000.0m;
                     // The entry leaves the alert list before the odometer is changed, so the same
                     // adjustment is not offered for undo again.
                     MainService.LogsDb.RemoveOneLogsAdjustsToAlerts(lt.Id.Value);
-                    decimal ori = StageNavigationService.Instance.OdoTrip.LapStart();
-                    StageNavigationService.Instance.OdoTrip.LapFinish(ori + value, "Undo");
+                    decimal lapKm = StageNavigationService.Instance.OdoTrip.LapStart();
+                    StageNavigationService.Instance.OdoTrip.LapFinish(lapKm + undoKm, "Undo");
                 }
             });
             conf.Show();

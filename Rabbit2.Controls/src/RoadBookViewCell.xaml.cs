@@ -201,9 +201,9 @@ namespace Rabbit2.Controls {
             // previous line when this line has no note file or notes are hidden.
             imgNotes.Source = null;
             if (!AppSettings.HideNotesOnRoadBookViewCell) {
-                var File = CrossSystemIO.Instance.PathCombineWithRootDir("rbk") + "/note_" + item.RefNumber.ToString("0000") + ".png";
-                if (CrossSystemIO.Instance.FileExists(File)) {
-                    imgNotes.Source = ImageSource.FromFile(File);
+                var notePath = CrossSystemIO.Instance.PathCombineWithRootDir("rbk") + "/note_" + item.RefNumber.ToString("0000") + ".png";
+                if (CrossSystemIO.Instance.FileExists(notePath)) {
+                    imgNotes.Source = ImageSource.FromFile(notePath);
                 }
             }
         }
@@ -354,8 +354,8 @@ namespace Rabbit2.Controls {
                 }
                 var kmDelta = StageNavigationService.Instance.StageNavigator.SetTrechoAtual(subStage, kmDiff);
 
-                var desc2 = "Rbk " + (kmDelta > 0 ? "+" : "") + (kmDelta * 1000).ToString("f0");
-                MainService.AddNewLog(true, desc2, (int)(kmDelta * 1000));
+                var desc = "Rbk " + (kmDelta > 0 ? "+" : "") + (kmDelta * 1000).ToString("f0");
+                MainService.AddNewLog(true, desc, (int)(kmDelta * 1000));
             }
         }
 

@@ -75,21 +75,21 @@ namespace Rabbit2.Controls
             // TablaLine.Time changes on the clock tick, off the main thread; labels change on it.
             Device.BeginInvokeOnMainThread(() =>
             {
-                TablaLine cell = this.BindingContext as TablaLine;
-                if (cell != null)
+                TablaLine item = this.BindingContext as TablaLine;
+                if (item != null)
                 {
                     if (e.PropertyName == "Km")
                     {
-                        this.lblKm.Text = cell.Km.ToString("f" + (AppSettings.Work10m ? "2" : "3"));
+                        this.lblKm.Text = item.Km.ToString("f" + (AppSettings.Work10m ? "2" : "3"));
                     }
 
                     if (e.PropertyName == "Time")
                     {
                         // A zero time is shown as "??:??:??" here, while OnBindingContextChanged
                         // formats zero as "00:00:00.0".
-                        if (cell.Time != System.TimeSpan.Zero)
+                        if (item.Time != System.TimeSpan.Zero)
                         {
-                            this.lblTime.Text = cell.Time.ToString(@"hh\:mm\:ss\.f");
+                            this.lblTime.Text = item.Time.ToString(@"hh\:mm\:ss\.f");
                         }
                         else
                         {
@@ -99,7 +99,7 @@ namespace Rabbit2.Controls
 
                     if (e.PropertyName == "IsPassed")
                     {
-                        this.passedEffect.IsVisible = cell.IsPassed;
+                        this.passedEffect.IsVisible = item.IsPassed;
                     }
                 }
             });

@@ -117,10 +117,10 @@ namespace Rabbit2.Controls.Popups
         /// </summary>
         public void PopulateList()
         {
-            var stage = StageNavigationService.Instance.StageNavigator.Stage.Name;
+            var stageName = StageNavigationService.Instance.StageNavigator.Stage.Name;
             // Blocks on the database task with .Result, so this waits on the calling thread until
             // the logs load.
-            var source = MainService.LogsDb.GetLogsOnlyAdjusts(stage).Result;
+            var source = MainService.LogsDb.GetLogsOnlyAdjusts(stageName).Result;
 
             list.ItemsSource = source;
         }
@@ -132,13 +132,13 @@ namespace Rabbit2.Controls.Popups
             IsOpen = false;
             foreach (var item in list.SelectedItems)
             {
-                // AdjustValue appears to be in milliseconds; negating it and dividing by 1000
-                // gives the reversing shift in seconds, e.g. 1500 becomes -1.5.
-                decimal decVal = (decimal)(((LogTime)item).AdjustValue * -1) / 1000.0M;
+                // AdjustValue is in metres; negated and divided by 1000 it is the km that reverses
+                // the adjustment, e.g. 50 becomes -0.050.
+                decimal undoKm = ((LogTime)item).AdjustValue * -1 / 1000.0M;
                 // The lap start is read again on every pass, so several undos add up one after
                 // another.
-                decimal startTime = StageNavigationService.Instance.OdoTrip.LapStart();
-                StageNavigationService.Instance.OdoTrip.LapFinish(startTime + decVal, "Undo");
+                decimal lapKm = StageNavigationService.Instance.OdoTrip.LapStart();
+                StageNavigationService.Instance.OdoTrip.LapFinish(lapKm + undoKm, "Undo");
             }
         }
 
