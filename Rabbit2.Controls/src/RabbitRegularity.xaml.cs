@@ -223,7 +223,7 @@ namespace Rabbit2.Controls {
         }
         private void UpdateTablaTime() {
             if (!AppSettings.ShowCronoInsteadOfTimeToIdeal) {
-                // Update Time To Ideal text
+                // Update Tabla time text
                 timeToIdealText = _RegularityData.TablaTime;
                 timeToIdealTitle = Texts.Tablas;
             } 

@@ -158,7 +158,7 @@ namespace Rabbit2.Controls
                             Constraint.Constant(lblOdometer.FontSize * 1.3)
                         );
 
-                        // reset map layout constraints
+                        // reset button layout constraints
                         mainLayout.Children.Add(layoutReset,
                             Constraint.RelativeToView(layoutOdometer, (parent, view) =>
                             {

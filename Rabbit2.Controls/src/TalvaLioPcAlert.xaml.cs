@@ -9,11 +9,11 @@ using Rabbit2.Services.Helpers;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-/// <summary>
-/// Shows an alert when the GPS position is inside a nearby PC
-/// </summary>
 namespace Rabbit2.Controls
 {
+    /// <summary>
+    /// Shows an alert when the GPS position is inside a nearby PC
+    /// </summary>
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class TalvaLioPcAlert : IDisposable
     {

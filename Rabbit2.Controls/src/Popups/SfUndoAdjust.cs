@@ -11,8 +11,8 @@ using Microsoft.AppCenter.Analytics;
 namespace Rabbit2.Controls.Popups
 {
     /// <summary>
-    /// Popup listing the current stage's time adjustments; each selected one is undone by applying
-    /// its negative.
+    /// Popup listing the current stage's odometer adjustments; each selected one is undone by
+    /// applying its negative.
     /// </summary>
     public class SfUndoAdjust : SfPopupLayout
     {
